@@ -1250,6 +1250,7 @@ public class Quest : MonoBehaviour
         WeldTick(dt);
         if (ride != 0) RideTick(dt);
         Part2Tick(dt);
+        ScoutTick(dt);
 
         // ---- the worn hat sits on top of the drawn head, sized to it ----
         if (wornHat != null && head != null)
