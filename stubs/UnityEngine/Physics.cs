@@ -267,7 +267,7 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         const float MaxSpin = 7f;       // Unity's default maxAngularVelocity, rad/s
-        const float Rise = 0.3f;        // how far above its bottom a body looks for what it stands on
+        const float Rise = 1f;          // how far above its bottom a body looks for what it stands on (sunk less, it rises onto it)
         const float Skin = 0.01f;
 
         Vector3 accel, kick, spinAccel, spinKick;    // forces waiting for the next step
