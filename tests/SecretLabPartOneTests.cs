@@ -39,6 +39,15 @@ namespace Tests
         private int Count(string part) { return Lines.Count(l => l.Contains(part)); }
         private static void Near(Vector3 want, Vector3 got, float tol = 0.02f) { Assert.True(Vector3.Distance(want, got) < tol, "want " + want + " got " + got); }
 
+        private static void Box(string name, Transform parent, Vector3 at, float size)
+        {
+            GameObject g = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            g.name = name;
+            g.transform.SetParent(parent, false);
+            g.transform.position = at;
+            g.transform.localScale = Vector3.one * size;
+        }
+
         // ---- the jobs, one test each ----
 
         [Fact]
@@ -313,6 +322,225 @@ namespace Tests
             Assert.Contains("CRATES near the tube job (", Map);
             foreach (string c in new[] { "CrateStack/Crate_1 top -104 179 800 size 1.5 1.5 1.5", "CrateStack/Crate_3 top -104 182 800", "CrateStack/Crate_4 top -102 179 800" })
                 Assert.Contains(c, Map);
+        }
+
+        // ---- the rules and branches the jobs rest on ----
+
+        [Fact]
+        public void S2_BadSavedValuesAreIgnoredAndOnlyOneCountsAsSet()
+        {
+            Start("boxAt=1 2", "note=a=b", "hasTube=0", "hasArm=1", "hasWelder=1", "readBoard=1");
+            Run("wait 0.1");
+            Assert.True(OnScreen("[  ] a tube: PURPLE + DIAMOND + TOMATO"));
+            Go(ON_CRATES, TOP_CRATE);
+            Run("wait 1");
+            Near(TOP_CRATE, Q<Transform>("secBox").position);
+            Assert.Equal("-104 182.01 800", Saved("boxAt"));
+            Assert.Contains("note=a=b", File.ReadAllLines(SaveFile));
+        }
+
+        [Fact]
+        public void S3_SavedFlagsHideAndShowEachItemAtTheStart()
+        {
+            Start("panelFlipped=1", "buttonIn=1", "secOpen=1", "boxAt=-100 177.5 796", "spaceOpen=1", "hasWelder=1", "hatMade=1", "caseOpen=1");
+            Run("wait 0.02");
+            Assert.False(Shown("secLid") || Shown("spaceLid") || Shown("welderItem") || Shown("orbDome"));
+            Assert.True(Shown("buttonItem") && Shown("armItem") && Shown("finishedHat") && Shown("panelButton"));
+            Assert.Equal(180f, Q<Transform>("panelPlate").localEulerAngles.y, 1);
+            Assert.Null(Q<Transform>("wornHat"));
+
+            Start("secOpen=1", "hasButton=1", "boxAt=-100 177.5 796", "spaceOpen=1", "hasArm=1", "hatMade=1", "hatOn=1");
+            Run("wait 0.02");
+            Assert.False(Shown("buttonItem") || Shown("armItem") || Shown("finishedHat") || Shown("panelButton"));
+            Assert.True(Shown("wornHat"));
+            Assert.Empty(Q<Transform>("wornHat").GetComponentsInChildren<Collider>(true));
+        }
+
+        [Fact]
+        public void S4_PanelStrugglesThenMovesOneStageAPressOnlyInReachAndSkipsTheHintWithTheButton()
+        {
+            Start("hasButton=1");
+            Run("wait 0.1");
+            Transform plate = Q<Transform>("panelPlate");
+            for (int i = 0; i < 40; i++) { Host.Frame(); Assert.InRange(plate.localEulerAngles.y, 0f, 47.01f); }
+            Go(CABIN + Vector3.left * 1.5f, Q<Transform>("panelRoot").position);
+            Assert.False(OnScreen("J   "));
+            Run("press J", "wait 0.1");
+            Assert.Null(Saved("panelFlipped"));
+            AtPanel();
+            Run("press J", "wait 0.1");
+            Assert.Equal("1", Saved("panelFlipped"));
+            Assert.Null(Saved("buttonIn"));
+            Run("press J", "wait 0.1");
+            Assert.Equal("1", Saved("buttonIn"));
+            Assert.False(Logged("It needs a button"));
+            Assert.Equal(0, Q<int>("ride"));
+        }
+
+        [Fact]
+        public void S5_CrateSearchTakesTheTallestCrateNamedSoNearTheTubeJob()
+        {
+            Start("panelFlipped=1");
+            GameObject stack = new GameObject("Wooden crates");
+            Box("Lid", stack.transform, new Vector3(-100f, 180.25f, 790f), 5.5f);
+            Box("Crate_far", null, new Vector3(-75f, 180f, 794f), 8f);
+            Box("Crate_high", null, new Vector3(-108f, 181f, 785f), 8f);
+            Box("Crate_low", null, new Vector3(-108f, 162f, 785f), 1f);
+            Run("wait 0.1");
+            Go(ON_CRATES, TOP_CRATE);
+            Run("wait 1");
+            Assert.True(Logged("put the scrapped ideas box on Wooden crates/Lid"));
+            Near(new Vector3(-100f, 183.01f, 790f), Q<Transform>("secBox").position);
+            Assert.Contains("Wooden crates/Lid top -100 183 790", Map);
+            Assert.DoesNotContain("Crate_far", Map);
+            Assert.DoesNotContain("Crate_high", Map);
+            Assert.DoesNotContain("Crate_low", Map);
+        }
+
+        [Fact]
+        public void S5_WithoutCratesJPlacesTheBoxInFrontOnlyAfterTheFlip()
+        {
+            Start();
+            Host.World.Crates[0].parent.gameObject.SetActive(false);
+            Vector3 job = new Vector3(World.TUBEJOB_AT.x, World.TUBE_Y, World.TUBEJOB_AT.z);
+            Go(job, job + new Vector3(0f, 0.9f, 6f));
+            Run("wait 1");
+            Assert.True(Logged("no crate stacks found near the tube job (J places the box instead)"));
+            Run("press J", "wait 0.1");
+            Assert.Null(Q<Transform>("secBox"));
+            Assert.False(OnScreen("Press J to search there!"));
+            AtPanel();
+            Run("press J");
+            Go(job, job + new Vector3(0f, 0.9f, 6f));
+            Assert.True(OnScreen("On the crate stacks by the tube job? Press J to search there!"));
+            Run("press J", "wait 0.1");
+            Assert.True(Logged("You searched around... a box: SCRAPPED IDEAS!"));
+            Near(job + new Vector3(0f, 0f, 1.3f), Q<Transform>("secBox").position);
+            Near(Vector3.forward, Q<Transform>("secBox").forward);
+            Assert.NotNull(Saved("boxAt"));
+            Run("look " + P(job + new Vector3(0f, 0.5f, 1.3f)), "press J", "wait 0.1", "press J", "wait 0.1");
+            Assert.Equal("1", Saved("hasButton"));
+        }
+
+        [Fact]
+        public void S6_DuringTheRideNothingIsAimedJIsIgnoredTheDropSlowsAndTheLabIsAnnouncedOnce()
+        {
+            Start("panelFlipped=1", "hasButton=1", "buttonIn=1", "seenLab=1");
+            Run("wait 0.1");
+            AtPanel();
+            Run("press J", "wait 1");
+            Assert.False(OnScreen("J   "));
+            Run("press J", "wait 5.24");
+            Assert.Equal(1, Count("...nothing is happening?"));
+            Assert.True(OnScreen("...slowing down...") && OnScreen("-113 m"));
+            Assert.Equal(1, Q<int>("ride"));
+            Near(Lab(0f, 1f, -7.2f), Host.World.PlayerPos, 0.2f);
+            Run("wait 1.2");
+            Assert.Equal(0, Q<int>("ride"));
+            Assert.False(Logged("A SECRET LAB"));
+        }
+
+        [Fact]
+        public void S8_PartsWaitForTheWhiteboardAndTheRightTubeMustBeWithinThreeMetres()
+        {
+            Start("visitedLab=1");
+            Run("wait 0.1");
+            Go(World.RIGHT_TUBE_AT + Vector3.forward * 2f, World.RIGHT_TUBE_AT);
+            Run("wait 0.5", "press J", "wait 0.1");
+            Assert.False(OnScreen("PURPLE + DIAMOND + TOMATO"));
+            Assert.Null(Saved("hasTube"));
+            Vector3 box = new Vector3(World.SPACEBOX_AT.x, World.BASE_Y, World.SPACEBOX_AT.z);
+            Go(box + Vector3.forward * 1.5f, box + Vector3.up * 0.5f);
+            Assert.False(OnScreen("J   "));
+            Vector3 welder = new Vector3(World.WELDER_AT.x, World.WELDER_Y, World.WELDER_AT.z);
+            Go(welder + Vector3.forward * 1.6f, welder + Vector3.up * 0.4f);
+            Assert.False(OnScreen("J   "));
+
+            Go(Lab(0f, 0f, 14.6f), Lab(0f, 1.9f, 16.7f));
+            Run("press J", "wait 0.1", "press J");
+            Go(World.RIGHT_TUBE_AT + Vector3.forward * 3.2f, World.RIGHT_TUBE_AT);
+            Run("wait 0.5", "press J", "wait 0.1");
+            Assert.Null(Saved("hasTube"));
+            Go(World.RIGHT_TUBE_AT + Vector3.forward * 2f, World.RIGHT_TUBE_AT);
+            Run("wait 0.5", "press J", "wait 0.1");
+            Assert.Equal("1", Saved("hasTube"));
+            Go(World.WRONG_TUBE_AT + Vector3.forward * 2f, World.WRONG_TUBE_AT);
+            Run("wait 0.5");
+            Assert.False(OnScreen("This tube is"));
+        }
+
+        [Fact]
+        public void S9_TheTableListsWhatIsMissingAndIgnoresJWhileWelding()
+        {
+            Start("visitedLab=1", "readBoard=1", "hasArm=1");
+            Run("wait 0.1");
+            AtTable();
+            Run("press J", "wait 0.1");
+            Assert.True(OnScreen("You need: the PURPLE + DIAMOND + TOMATO tube, the WELDER"));
+            Assert.Null(Saved("onTable"));
+            Assert.False(Shown("tableParts"));
+
+            Start("visitedLab=1", "readBoard=1", "hasTube=1", "hasArm=1", "hasWelder=1", "onTable=1");
+            Run("wait 0.1");
+            AtTable();
+            Run("press J", "wait 3");
+            Assert.False(OnScreen("J   "));
+            Run("press J", "wait 3.38");
+            Assert.Equal(1, Count("WELDING..."));
+            Assert.Null(Saved("hatMade"));
+            Run("wait 0.14");
+            Assert.Equal("1", Saved("hatMade"));
+        }
+
+        [Fact]
+        public void S10_HatSizeFollowsTheDrawnHeadWithinItsLimits()
+        {
+            Start("hatMade=1", "hatOn=1");
+            Transform head = Host.Player.transform.Find("Head");
+            Run("wait 0.1");
+            Transform hat = Q<Transform>("wornHat");
+            head.localScale = Vector3.one * 1f;
+            Run("wait 0.02");
+            Assert.Equal(1f / 0.62f, hat.localScale.x, 3);
+            Assert.Equal(head.position.y + 0.5f - 0.06f / 0.62f, hat.position.y, 3);
+            head.localScale = Vector3.one * 3f;
+            Run("wait 0.02");
+            Assert.Equal(2.2f, hat.localScale.x, 3);
+            head.localScale = Vector3.one * 0.3f;
+            Run("wait 0.02");
+            Assert.Equal(0.9f, hat.localScale.x, 3);
+            head.GetComponent<Renderer>().enabled = false;
+            Run("wait 0.02");
+            Assert.Equal(0.96f / 0.62f, hat.localScale.x, 3);
+            Assert.Equal(head.position.y + 0.48f - 0.06f * 0.96f / 0.62f, hat.position.y, 3);
+        }
+
+        [Fact]
+        public void S16_TheObjectiveListShowsTheFurthestStageReached()
+        {
+            var stages = new[] {
+                new[] { "sawDoor", "The door is glitching... you need a HAT." },
+                new[] { "panelFlipped", "The panel has no button! Somebody hid the scrapped ideas..." },
+                new[] { "hasButton", "Put the BUTTON in the elevator's panel!" },
+                new[] { "buttonIn", "PRESS the button in the elevator!" },
+                new[] { "visitedLab", "Look around the secret lab... the GADGET HATS room!" },
+                new[] { "readBoard", "Find the HAT PARTS:", "0" },
+                new[] { "hasTube", "Find the HAT PARTS:", "1" },
+                new[] { "hasArm", "Find the HAT PARTS:", "2" },
+                new[] { "hasWelder", "Take the parts to the WELDING TABLE in the secret lab!", "3" },
+                new[] { "hatMade", "Put on the GADGET HAT! (welding table, J)" } };
+            Start();
+            Run("wait 0.02");
+            Assert.Empty(Host.Screen);
+            for (int n = 1; n <= stages.Length; n++)
+            {
+                Start(stages.Take(n).Select(s => s[0] + "=1").ToArray());
+                Run("wait 0.02");
+                string[] st = stages[n - 1];
+                Assert.Equal(new[] { "SECRET LAB", st[1] }, Host.Screen.Take(2));
+                Assert.Equal(st.Length > 2 ? 4 : (n <= 2 ? 2 : 1), Host.Screen.Count - 1);
+                Assert.Equal(st.Length > 2 ? int.Parse(st[2]) : 0, Host.Screen.Count(t => t.StartsWith("[X] ")));
+            }
         }
     }
 }
