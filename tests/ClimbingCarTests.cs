@@ -28,7 +28,7 @@ namespace Tests
         {
             Start();
             Assert.True(Logged("Climbing Car loaded! Keys while driving: 1 truck, 2 legs, 3 grapple, 4 let go, 5 raft, 6 jet"));
-            Runner runner = Object.FindObjectsOfType<Runner>().Single();
+            Runner runner = Host.Plugins[0].gameObject.scene.GetRootGameObjects().Select(g => g.GetComponent<Runner>()).Single(r => r != null);
             Assert.Equal("ClimbingCar_Runner", runner.name);
             Assert.Equal(HideFlags.HideAndDontSave, runner.gameObject.hideFlags);
             Assert.NotNull(runner.GetComponent<SkyRocket>());

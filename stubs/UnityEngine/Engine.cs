@@ -72,7 +72,8 @@ namespace UnityEngine
             var l = new List<Object>();
             foreach (var g in objects)
             {
-                if (g.destroyed || !g.activeInHierarchy) continue;
+                // Like Unity's, it leaves out objects marked DontSave (the add-ons' hidden runners).
+                if (g.destroyed || !g.activeInHierarchy || (g.hideFlags & HideFlags.DontSave) == HideFlags.DontSave) continue;
                 if (t.IsInstanceOfType(g)) l.Add(g);
                 foreach (var c in g.comps) if (!c.destroyed && t.IsInstanceOfType(c)) l.Add(c);
             }
