@@ -201,7 +201,10 @@ namespace Game
         public void PrintScreen()
         {
             List<string> s = Screen;
-            if (s.Count == 0) output("[Screen] (nothing)");
+            if (s.Count == 0 && Engine.ScreenTextures.Count == 0) output("[Screen] (nothing)");
+            foreach (KeyValuePair<Rect, Color> d in Engine.ScreenTextures)
+                output("[Screen] texture (" + GameLog.F(d.Key.x) + ", " + GameLog.F(d.Key.y) + ") " + GameLog.F(d.Key.width) + " x " + GameLog.F(d.Key.height)
+                    + ", color (" + GameLog.F(d.Value.r) + ", " + GameLog.F(d.Value.g) + ", " + GameLog.F(d.Value.b) + ", " + GameLog.F(d.Value.a) + ")");
             foreach (string t in s) output("[Screen] " + t.Replace("\n", "\n         "));
         }
 

@@ -18,13 +18,15 @@ namespace UnityEngine
         private static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
         /// <summary>The texts GUI.Label and GUI.Box drew in the last frame, in draw order.</summary>
         public static readonly List<string> ScreenText = new List<string>();
+        /// <summary>The textures GUI.DrawTexture drew in the last frame: where, and in which GUI.color.</summary>
+        public static readonly List<KeyValuePair<Rect, Color>> ScreenTextures = new List<KeyValuePair<Rect, Color>>();
         /// <summary>Where Debug lines and errors thrown by behaviours go.</summary>
         public static Action<string> Output = Console.WriteLine;
 
         public static void Reset()
         {
             foreach (var g in objects.ToArray()) if (!g.destroyed && g.transform.parent == null) DestroyNow(g);
-            objects.Clear(); later.Clear(); invokes.Clear(); ScreenText.Clear();
+            objects.Clear(); later.Clear(); invokes.Clear(); ScreenText.Clear(); ScreenTextures.Clear();
             SceneManagement.SceneManager.Reset();
             Time.time = Time.unscaledTime = 0f;
             Time.frameCount = 0;
@@ -43,7 +45,7 @@ namespace UnityEngine
             foreach (var b in all) if (Live(b)) Call(b, "Update");
             RunInvokes();
             foreach (var b in all) if (Live(b)) Call(b, "LateUpdate");
-            ScreenText.Clear();
+            ScreenText.Clear(); ScreenTextures.Clear();
             foreach (var b in all) if (Live(b)) Call(b, "OnGUI");
             GUI.color = Color.white;
             Time.time += dt; Time.unscaledTime += dt;

@@ -1,6 +1,7 @@
 /*
  * Stand-in for Unity's immediate-mode GUI, written for the add-ons here: nothing is drawn, but
- * each Label and Box records its text in Engine.ScreenText so the host can print the screen.
+ * each Label and Box records its text in Engine.ScreenText, and each DrawTexture its rect and
+ * GUI.color in Engine.ScreenTextures, so the host can print the screen.
  */
 namespace UnityEngine
 {
@@ -44,8 +45,8 @@ namespace UnityEngine
         public static void Label(Rect r, string text, GUIStyle style) { Record(text); }
         public static void Box(Rect r, string text) { Record(text); }
         public static void Box(Rect r, string text, GUIStyle style) { Record(text); }
-        public static void DrawTexture(Rect r, Texture t) { }
-        public static void DrawTexture(Rect r, Texture t, ScaleMode mode) { }
+        public static void DrawTexture(Rect r, Texture t) { Engine.ScreenTextures.Add(new System.Collections.Generic.KeyValuePair<Rect, Color>(r, color)); }
+        public static void DrawTexture(Rect r, Texture t, ScaleMode mode) { DrawTexture(r, t); }
 
         private static void Record(string text) { if (!string.IsNullOrEmpty(text)) Engine.ScreenText.Add(text); }
     }
