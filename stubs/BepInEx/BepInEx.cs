@@ -58,7 +58,6 @@ namespace BepInEx.Logging
         public void LogInfo(object data) { Log("Info   ", data); }
         public void LogWarning(object data) { Log("Warning", data); }
         public void LogError(object data) { Log("Error  ", data); }
-        public void LogMessage(object data) { Log("Message", data); }
         private void Log(string level, object data) { Logger.Write("[" + level + ":" + SourceName + "] " + data); }
     }
 }

@@ -2,7 +2,7 @@
  * Stand-in for Unity's player loop, written for the add-ons here. Engine is stand-in only: the
  * host calls Engine.Frame() to run one frame of 0.02 s (Start, FixedUpdate, Physics.Simulate,
  * Update, LateUpdate, OnGUI, then the destroys that are due) and Engine.Reset() before a new world.
- * Time, Application, Screen and Debug are the plain engine statics the add-ons read.
+ * Time, Application and Screen are the plain engine statics the add-ons read.
  */
 using System;
 using System.Collections.Generic;
@@ -28,8 +28,7 @@ namespace UnityEngine
             foreach (var g in objects.ToArray()) if (!g.destroyed && g.transform.parent == null) DestroyNow(g);
             objects.Clear(); later.Clear(); invokes.Clear(); ScreenText.Clear(); ScreenTextures.Clear();
             SceneManagement.SceneManager.Reset();
-            Time.time = Time.unscaledTime = 0f;
-            Time.frameCount = 0;
+            Time.time = 0f;
             GUI.color = Color.white;
         }
 
@@ -37,7 +36,6 @@ namespace UnityEngine
         {
             float dt = Time.fixedDeltaTime;
             Time.deltaTime = Time.unscaledDeltaTime = dt;
-            Time.frameCount++;
             var all = Behaviours();
             foreach (var b in all) if (Live(b) && !b.started) { b.started = true; Call(b, "Start"); }
             foreach (var b in all) if (Live(b)) Call(b, "FixedUpdate");
@@ -48,7 +46,7 @@ namespace UnityEngine
             ScreenText.Clear(); ScreenTextures.Clear();
             foreach (var b in all) if (Live(b)) Call(b, "OnGUI");
             GUI.color = Color.white;
-            Time.time += dt; Time.unscaledTime += dt;
+            Time.time += dt;
             for (int i = 0; i < later.Count; i++)
                 if (later[i].Value <= Time.time)
                 {
@@ -223,17 +221,13 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float time, deltaTime = 0.02f, unscaledDeltaTime = 0.02f, unscaledTime, timeScale = 1f;
+        public static float time, deltaTime = 0.02f, unscaledDeltaTime = 0.02f;
         public static float fixedDeltaTime = 0.02f;
-        public static int frameCount;
-        public static float fixedTime { get { return time; } }
-        public static float realtimeSinceStartup { get { return unscaledTime; } }
     }
 
     public static class Application
     {
         public static bool isFocused { get { return true; } }
-        public static bool isPlaying { get { return true; } }
     }
 
     public static class Screen
@@ -242,11 +236,6 @@ namespace UnityEngine
         public static int height { get { return 1080; } }
     }
 
-    public static class Debug
-    {
-        public static void Log(object m) { Engine.Output("[Info   :  Unity] " + m); }
-        public static void LogWarning(object m) { Engine.Output("[Warning:  Unity] " + m); }
-        public static void LogError(object m) { Engine.Output("[Error  :  Unity] " + m); }
-        public static void LogException(Exception e) { Engine.Output("[Error  :  Unity] " + e); }
-    }
+    // ClimbingCarPlugin names it in a using alias only.
+    public static class Debug { }
 }

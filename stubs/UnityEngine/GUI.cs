@@ -6,12 +6,10 @@
 namespace UnityEngine
 {
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
 
     public class GUIStyleState
     {
         public Color textColor = Color.white;
-        public Texture2D background;
     }
 
     public class GUIStyle
@@ -27,7 +25,7 @@ namespace UnityEngine
         {
             fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment;
             wordWrap = other.wordWrap; richText = other.richText;
-            normal = new GUIStyleState { textColor = other.normal.textColor, background = other.normal.background };
+            normal = new GUIStyleState { textColor = other.normal.textColor };
         }
     }
 
@@ -46,7 +44,6 @@ namespace UnityEngine
         public static void Box(Rect r, string text) { Record(text); }
         public static void Box(Rect r, string text, GUIStyle style) { Record(text); }
         public static void DrawTexture(Rect r, Texture t) { Engine.ScreenTextures.Add(new System.Collections.Generic.KeyValuePair<Rect, Color>(r, color)); }
-        public static void DrawTexture(Rect r, Texture t, ScaleMode mode) { DrawTexture(r, t); }
 
         private static void Record(string text) { if (!string.IsNullOrEmpty(text)) Engine.ScreenText.Add(text); }
     }

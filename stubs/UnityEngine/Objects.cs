@@ -217,7 +217,6 @@ namespace UnityEngine
                 if (this is MonoBehaviour mb && go.activeInHierarchy && mb.awoken) Engine.Call(mb, value ? "OnEnable" : "OnDisable");
             }
         }
-        public bool isActiveAndEnabled { get { return on && go != null && go.activeInHierarchy; } }
     }
 
     public class MonoBehaviour : Behaviour
@@ -267,23 +266,11 @@ namespace UnityEngine
             return Div(Quaternion.Inverse(lr) * (inParent - lp), ls);
         }
         public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
-        public Vector3 InverseTransformDirection(Vector3 d) { return Quaternion.Inverse(rotation) * d; }
-        public Vector3 TransformVector(Vector3 v)
-        {
-            var local = lr * Vector3.Scale(ls, v);
-            return parentT == null ? local : parentT.TransformVector(local);
-        }
-        public Vector3 InverseTransformVector(Vector3 v)
-        {
-            var inParent = parentT == null ? v : parentT.InverseTransformVector(v);
-            return Div(Quaternion.Inverse(lr) * inParent, ls);
-        }
         private static Vector3 Div(Vector3 a, Vector3 b)
         {
             return new Vector3(b.x == 0 ? 0 : a.x / b.x, b.y == 0 ? 0 : a.y / b.y, b.z == 0 ? 0 : a.z / b.z);
         }
 
-        public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
         public void Rotate(Vector3 euler, Space relativeTo = Space.Self)
         {
             var q = Quaternion.Euler(euler);
@@ -295,8 +282,6 @@ namespace UnityEngine
             if (relativeTo == Space.Self) lr = lr * Quaternion.AngleAxis(angle, axis);
             else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
         }
-        public void LookAt(Vector3 p) { var d = p - position; if (d.sqrMagnitude > 0) rotation = Quaternion.LookRotation(d); }
-        public void LookAt(Transform t) { LookAt(t.position); }
 
         public void SetParent(Transform p) { SetParent(p, true); }
         public void SetParent(Transform p, bool worldPositionStays)
@@ -334,7 +319,6 @@ namespace UnityEngine
             }
             return t;
         }
-        public void DetachChildren() { foreach (var c in children.ToArray()) c.SetParent(null); }
         public IEnumerator GetEnumerator() { return children.ToArray().GetEnumerator(); }
     }
 }

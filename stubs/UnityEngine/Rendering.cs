@@ -47,14 +47,10 @@ namespace UnityEngine
                 && (n == "_Glossiness" || n == "_Metallic" || n == "_Mode" || n == "_SrcBlend" || n == "_DstBlend" || n == "_ZWrite" || n == "_EmissionColor");
         }
         public void SetFloat(string n, float v) { floats[n] = v; }
-        public float GetFloat(string n) { return floats.TryGetValue(n, out var v) ? v : 0f; }
         public void SetInt(string n, int v) { floats[n] = v; }
-        public int GetInt(string n) { return (int)GetFloat(n); }
         public void SetColor(string n, Color c) { colors[n] = c; }
         public Color GetColor(string n) { return colors.TryGetValue(n, out var c) ? c : Color.clear; }
         public void EnableKeyword(string k) { keywords.Add(k); }
-        public void DisableKeyword(string k) { keywords.Remove(k); }
-        public bool IsKeywordEnabled(string k) { return keywords.Contains(k); }
     }
 
     public class MaterialPropertyBlock
@@ -63,7 +59,6 @@ namespace UnityEngine
         public void SetColor(string n, Color c) { colors[n] = c; }
         public Color GetColor(string n) { return colors.TryGetValue(n, out var c) ? c : Color.clear; }
         public void Clear() { colors.Clear(); }
-        public bool isEmpty { get { return colors.Count == 0; } }
     }
 
     public class Mesh : Object
@@ -78,7 +73,6 @@ namespace UnityEngine
         public Vector3[] vertices { get { return (Vector3[])verts.Clone(); } set { verts = (Vector3[])value.Clone(); } }
         public Vector3[] normals { get { return (Vector3[])norms.Clone(); } set { norms = (Vector3[])value.Clone(); } }
         public Vector2[] uv { get { return (Vector2[])uvs.Clone(); } set { uvs = (Vector2[])value.Clone(); } }
-        public int vertexCount { get { return verts.Length; } }
         public int[] triangles
         {
             get { var l = new List<int>(); foreach (var s in subs) l.AddRange(s); return l.ToArray(); }
@@ -145,8 +139,6 @@ namespace UnityEngine
         private Material[] mats = new Material[0];
         private MaterialPropertyBlock block;
         public bool enabled = true;
-        public Rendering.ShadowCastingMode shadowCastingMode = Rendering.ShadowCastingMode.On;
-        public bool receiveShadows = true;
         public bool isPartOfStaticBatch;
 
         public Material sharedMaterial { get { return mats.Length > 0 ? mats[0] : null; } set { mats = new[] { value }; } }
@@ -202,7 +194,6 @@ namespace UnityEngine
         public bool useWorldSpace = true;
         public int positionCount { get { return points.Length; } set { System.Array.Resize(ref points, value); } }
         public void SetPosition(int i, Vector3 p) { points[i] = p; }
-        public Vector3 GetPosition(int i) { return points[i]; }
         public override Bounds bounds
         {
             get
@@ -262,23 +253,17 @@ namespace UnityEngine
 
     public struct LOD
     {
-        public float screenRelativeTransitionHeight;
         public Renderer[] renderers;
-        public LOD(float screenRelativeTransitionHeight, Renderer[] renderers)
-        { this.screenRelativeTransitionHeight = screenRelativeTransitionHeight; this.renderers = renderers; }
     }
 
     public class LODGroup : Component
     {
         private LOD[] lods = new LOD[0];
-        public int lodCount { get { return lods.Length; } }
         public LOD[] GetLODs() { return (LOD[])lods.Clone(); }
-        public void SetLODs(LOD[] l) { lods = (LOD[])l.Clone(); }
     }
 
     public class Camera : Behaviour
     {
-        public float fieldOfView = 60f;
         public static Camera main
         {
             get
@@ -293,6 +278,5 @@ namespace UnityEngine
 namespace UnityEngine.Rendering
 {
     public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
     public enum IndexFormat { UInt16, UInt32 }
 }

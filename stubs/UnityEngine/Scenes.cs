@@ -12,8 +12,6 @@ namespace UnityEngine.SceneManagement
         internal Scene(int h) { handle = h; }
         public string name { get { return SceneManager.names.TryGetValue(handle, out var n) ? n : ""; } }
         public bool isLoaded { get { return SceneManager.loaded.Contains(handle); } }
-        public bool IsValid() { return SceneManager.names.ContainsKey(handle); }
-        public int rootCount { get { return GetRootGameObjects().Length; } }
         public GameObject[] GetRootGameObjects()
         {
             var l = new List<GameObject>();
@@ -43,7 +41,6 @@ namespace UnityEngine.SceneManagement
 
         public static int sceneCount { get { return loaded.Count; } }
         public static Scene GetSceneAt(int i) { return new Scene(loaded[i]); }
-        public static Scene GetActiveScene() { return new Scene(ActiveHandle); }
         public static Scene CreateScene(string name)
         {
             int h = next++;
