@@ -118,9 +118,22 @@ namespace Game
             Door.useGravity = false;
             Door.isKinematic = true;
             Door.mass = 80f;
+            // Its centre of mass set on the hinge line at the panel's middle height, so it turns
+            // about the hinge (joints are not solved here); its angular drag lets a swing die down.
+            Door.centerOfMass = new Vector3(0f, BASE_Y - DOOR_AT.y + 1.2f, 0f);
+            Door.angularDrag = 2.5f;
             HingeJoint hinge = door.AddComponent<HingeJoint>();
             hinge.axis = Vector3.up;
             Part(PrimitiveType.Cube, "Lab_Door_5_Panel", door.transform, new Vector3(0.65f, BASE_Y - DOOR_AT.y + 1.2f, 0f), new Vector3(1.3f, 2.4f, 0.12f), true);
+
+            // The orb room behind the door: four walls, the front one with the doorway.
+            const float RX0 = -148f, RX1 = -135f, RZ1 = 907f, WH = 3f;
+            float rz0 = DOOR_AT.z, dx = DOOR_AT.x + 1.3f, wy = BASE_Y + WH / 2f;
+            Part(PrimitiveType.Cube, "Orb Room Wall Back", null, new Vector3((RX0 + RX1) / 2f, wy, RZ1), new Vector3(RX1 - RX0, WH, 0.2f), true);
+            Part(PrimitiveType.Cube, "Orb Room Wall Left", null, new Vector3(RX0, wy, (rz0 + RZ1) / 2f), new Vector3(0.2f, WH, RZ1 - rz0), true);
+            Part(PrimitiveType.Cube, "Orb Room Wall Right", null, new Vector3(RX1, wy, (rz0 + RZ1) / 2f), new Vector3(0.2f, WH, RZ1 - rz0), true);
+            Part(PrimitiveType.Cube, "Orb Room Wall Front", null, new Vector3((RX0 + DOOR_AT.x) / 2f, wy, rz0), new Vector3(DOOR_AT.x - RX0, WH, 0.2f), true);
+            Part(PrimitiveType.Cube, "Orb Room Wall Front", null, new Vector3((dx + RX1) / 2f, wy, rz0), new Vector3(RX1 - dx, WH, 0.2f), true);
 
             Elevator = MakeElevator("Elevator_1", ELEVATOR_AT, new Vector3(3f, 3f, 3f));
             BigElevator = MakeElevator("Mountain Elevator System", BIG_FLOOR1, new Vector3(4f, 3.5f, 4f));
