@@ -1,9 +1,10 @@
 /*
  * Stand-in for the game: the small world the host builds at start, holding what the add-ons look
  * for at the places their own constants name: the local and a remote player, the mountain base's
- * floors, the glitchy door, both elevators, the crates and science containers by the tube job, a
- * loose prop, two cars, a wall, a lake, the Jungle scene with its rocket and the way to space, and
- * a camera tagged MainCamera that follows the player (or the car being driven).
+ * floors, the glitchy door and the orb room's walls, both elevators, the crates and science
+ * containers by the tube job, a loose prop, two cars, a wall, a lake, the Jungle scene with its
+ * rocket and the way to space, and a camera tagged MainCamera that follows the player (or the car
+ * being driven).
  */
 using System.Collections.Generic;
 using UnityEngine;
