@@ -221,5 +221,199 @@ namespace Tests
             Assert.True(OnScreen("Careful: when I get damaged, my gadgets get damaged too!"));
             Assert.True(OnScreen("Your car has ALL THE GADGETS! Get in and use keys 1-7"));
         }
+
+        // ---- the rules behind the jobs ----
+
+        [Fact]
+        public void DoorIsFoundOnlyNearItsSpotAndItsMessageFollowsTheHatTheFirstMeetingAndThreeSeconds()
+        {
+            Start();
+            Run("tp -40 0 745", "wait 1.5");
+            Assert.False(Logged("found the glitchy door"));
+            Assert.True(Host.World.Door.isKinematic);
+            Run("tp -145 223.6 870", "wait 1.1");
+            Assert.True(Logged("Secret Lab: found the glitchy door"));
+            Run("tp -141.5 223.6 893", "wait 2.1", "tp -141.5 223.6 893", "wait 0.1");
+            Assert.Equal(1, Count("The door is GLITCHING! It won't let you in... you need a HAT first!"));
+            Assert.Equal(0, Count("ZZZT!"));
+            Run("wait 1", "tp -141.5 223.6 893", "wait 0.1");
+            Assert.Equal(1, Count("ZZZT! The glitchy door won't let you in!"));
+
+            Start(Hat);
+            Run("wait 1.2", "tp -141.5 223.6 893", "wait 0.1");
+            Assert.True(Logged("ZZZT! Use your hat's USB arm on it! (look at the door, press J)"));
+
+            Start(With("doorOpen=1"));
+            Run("wait 1.2", "tp -141.5 223.6 893", "wait 0.5");
+            Assert.True(Flat(Me, new Vector3(-141.5f, 0f, 893f)) < 0.01f);
+            Assert.Equal(0f, Host.World.Door.GetComponentInChildren<Light>().intensity);
+            Assert.True(Host.World.Door.isKinematic);
+            Assert.Equal(1, Count("ZZZT! Use your hat's"));
+        }
+
+        [Fact]
+        public void HatPowersNeedTheWornHatGrabOnlyWhatTheyMayAndDropThingsPastTheirReach()
+        {
+            Start("hatMade=1");
+            Run("wait 1.2", "look -141 223.8 872", "press H", "press B", "wait 0.3");
+            Assert.DoesNotContain(Lines, l => l.Contains("GRABBED") || l.Contains("Look at"));
+
+            Start(Hat);
+            Rigidbody box = Host.World.Prop;
+            const string Nothing = "Look at something to grab, then press H";
+            Run("wait 1.2", "look -141 223.8 872", "press B");
+            Assert.True(Logged("Look at a CAR, then press B   (V = walk on walls)"));
+            box.mass = 401f;
+            Run("press H");
+            box.mass = 8f; box.isKinematic = true;
+            Run("press H");
+            box.isKinematic = false;
+            Run("tp -145 223.6 864", "look -141 223.8 872", "press H");
+            box.position = new Vector3(-145f, 223.8f, 896f);
+            Run("tp -145 223.6 891.5", "look -145 223.8 896", "press H");
+            Run("tp -44 0 745", "look -40 1 745", "press H", "wait 0.1");
+            Assert.Equal(5, Count(Nothing));
+            Assert.False(Logged("GRABBED"));
+
+            box.position = new Vector3(-42f, 0.2f, 745f);
+            Run("look -42 0.2 745", "press H", "look -40 1 745", "press B", "wait 0.5");
+            Transform claw = Q<Transform>("clawRod"), arm = Q<Transform[]>("bigArm")[0];
+            Assert.True(claw.gameObject.activeSelf && arm.gameObject.activeSelf);
+            Run("tp -44 0 761.5", "wait 0.1");
+            Assert.False(claw.gameObject.activeSelf);
+            Assert.True(arm.gameObject.activeSelf);
+            Run("tp -44 0 785", "wait 0.1");
+            Assert.False(arm.gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void WallWalkNeedsASurfaceTogglesOnVEndsWithACarGrabAndLetsGoAfterAnUnheldSecond()
+        {
+            Start(Hat);
+            Rigidbody hip = Host.World.Player.GetHipRigidbody();
+            Run("wait 1.2", "tp -44 10 745", "press V", "wait 1.6");
+            Assert.True(Logged("Get close to a wall, a ceiling or the ground!"));
+            Assert.True(hip.useGravity);
+            Run("press V", "wait 1");
+            Assert.False(hip.useGravity);
+            Assert.Equal(1.3f, Me.y, 1);
+            Run("press V");
+            Assert.True(hip.useGravity);
+            Run("press V", "look -40 1 745", "press B", "wait 0.1");
+            Assert.True(Logged("BIG ARMS! You grabbed a CAR!"));
+            Assert.True(hip.useGravity);
+            Run("press B", "press V", "tp -44 40 700", "wait 0.5");
+            Assert.False(hip.useGravity);
+            Assert.False(Logged("You let go!"));
+            Run("wait 0.2");
+            Assert.True(Logged("You let go!"));
+            Assert.True(hip.useGravity);
+        }
+
+        [Fact]
+        public void OverrideNeedsTheHatAndTheDoorWithinReachAndASecondJDoesNotRestartIt()
+        {
+            Start("hatMade=1", "sawDoor=1");
+            Run("wait 1.2", BeforeDoor, LookAtDoor, "wait 0.1", "press J", "wait 3.5");
+            Assert.False(OnScreen("OVERRIDE"));
+            Assert.Null(Saved("doorOpen"));
+
+            Start(With("sawDoor=1"));
+            Run("wait 1.2", "tp -141.5 223.6 890.6", LookAtDoor, "wait 0.1");
+            Assert.False(OnScreen("OVERRIDE"));
+            Run("press J", BeforeDoor, LookAtDoor, "wait 0.1");
+            Assert.False(Logged("USB arm comes out"));
+            Run("press J", "wait 1.5", "press J", "wait 1.65");
+            Assert.Equal(1, Count("The hat's USB arm comes out..."));
+            Assert.Null(Saved("doorOpen"));
+            Run("wait 0.1");
+            Assert.Equal("1", Saved("doorOpen"));
+        }
+
+        // Puts the first bot at a spot, driving along dir (as it would after picking that way).
+        void SendBot(Vector3 at, Vector3 dir)
+        {
+            object b = Q<IList>("bots")[0];
+            System.Type t = b.GetType();
+            Transform bt = (Transform)t.GetField("t").GetValue(b);
+            bt.position = at;
+            bt.rotation = Quaternion.LookRotation(dir);
+            t.GetField("dir").SetValue(b, dir);
+            t.GetField("pause").SetValue(b, 0f);
+            t.GetField("travel").SetValue(b, 0f);
+        }
+
+        [Fact]
+        public void BotsSeeOnlyAheadAndNotThroughWallsAndTheAlarmGoesOnAfterAReload()
+        {
+            Random.InitState(7);
+            Start(With("sawDoor=1", "doorOpen=1", "caseOpen=1", "hasOrb=1"));
+            Run("tp -145 223.6 891", "wait 0.6");
+            Assert.True(OnScreen("INTERCOM:"));
+            Assert.Single(Named("SecurityBot"));
+            SendBot(new Vector3(-145f, World.BASE_Y, 896f), Vector3.back);
+            Run("wait 1.5");
+            SendBot(new Vector3(-145f, World.BASE_Y, 886f), Vector3.back);
+            Run("wait 1.2");
+            Assert.Equal("1", Saved("hasOrb"));
+            Assert.False(Logged("CAUGHT!"));
+            SendBot(new Vector3(-145f, World.BASE_Y, 903f), Vector3.back);
+            Run("tp -145 223.6 899", "wait 0.7");
+            Assert.Equal("1", Saved("hasOrb"));
+            Run("wait 0.3");
+            Assert.True(Logged("CAUGHT!"));
+            Assert.Null(Saved("hasOrb"));
+        }
+
+        [Fact]
+        public void EscapeIsAbove238OrOutOfTheBaseAndSteppingOutOfTheLiftBringsThePatrolBack()
+        {
+            Random.InitState(8);
+            string[] carrying = With("sawDoor=1", "doorOpen=1", "caseOpen=1", "hasOrb=1");
+            Start(carrying);
+            Run("wait 0.1", "tp -145 235.5 870", "wait 0.1");
+            Assert.Null(Saved("escaped"));
+            Run("tp -145 237.5 870", "wait 0.1");
+            Assert.Equal("1", Saved("escaped"));
+            Assert.Empty(Named("SecurityBot"));
+            Assert.False(OnScreen("INTERCOM:"));
+
+            Start(carrying);
+            Run("wait 0.1", "tp -40 0 745", "wait 0.1");
+            Assert.Equal("1", Saved("escaped"));
+
+            Start(carrying);
+            Run("wait 1.6", "tp -92.61 169.86 856.67", "wait 0.1");
+            Assert.Equal(6, Named("SecurityBot").Length);
+            Run("tp -92.61 169.86 866", "wait 4");
+            Assert.Equal(6, Named("SecurityBot").Length);
+            Run("tp -80 169.86 856.67", "wait 0.1");
+            Transform patrol = Named("SecurityBot").Single();
+            Assert.InRange(Flat(patrol.position, Me), 6f, 12f);
+            Run("tp -145 223.6 870", "wait 0.1");
+            Assert.Empty(Named("SecurityBot"));
+            Assert.Null(Saved("escaped"));
+        }
+
+        [Fact]
+        public void TrunkOpensOnlyAfterTheEscapeNearACarAndClosesOnlyAfterTheGlitch()
+        {
+            Random.InitState(16);
+            Start(With("sawDoor=1", "doorOpen=1"));
+            Run("wait 1.2", "tp -40 0 741", "look -40 1 745", "wait 0.6", "press J", "wait 0.1");
+            Assert.False(OnScreen("J   open the TRUNK"));
+            Assert.False(Logged("trunk"));
+
+            Start(With("sawDoor=1", "doorOpen=1", "caseOpen=1", "hasOrb=1", "escaped=1"));
+            Run("wait 1.2", "tp -40 0 738", "look -40 1 745", "wait 0.6");
+            Assert.False(OnScreen("J   open the TRUNK"));
+            Assert.True(Vector3.Distance(Named("TheOrb").Single().position, Q<Transform>("wornHat").position) < 1.2f);
+            Run("tp -40 0 740", "wait 0.6", "press J", "wait 3", "press J", "wait 0.1");
+            Assert.False(OnScreen("close the TRUNK"));
+            Assert.False(Logged("And then a VOICE"));
+            Run("wait 3.5");
+            Assert.True(OnScreen("J   close the TRUNK"));
+            Assert.Null(Saved("orbDone"));
+        }
     }
 }
