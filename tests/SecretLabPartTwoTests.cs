@@ -227,7 +227,7 @@ namespace Tests
         [Fact]
         public void DoorIsFoundOnlyNearItsSpotAndItsMessageFollowsTheHatTheFirstMeetingAndThreeSeconds()
         {
-            Start();
+            Start("hatMade=1");
             Run("tp -40 0 745", "wait 1.5");
             Assert.False(Logged("found the glitchy door"));
             Assert.True(Host.World.Door.isKinematic);
