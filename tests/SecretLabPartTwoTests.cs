@@ -383,7 +383,9 @@ namespace Tests
             Assert.Equal("1", Saved("escaped"));
 
             Start(carrying);
-            Run("wait 1.6", "tp -92.61 169.86 856.67", "wait 0.1");
+            Run("wait 0.1", "tp -92.61 169.86 866", "wait 0.1");
+            Assert.False(Logged("THE BOTS ARE COMING!"));
+            Run("tp -92.61 169.86 856.67", "wait 0.1");
             Assert.Equal(6, Named("SecurityBot").Length);
             Run("tp -92.61 169.86 866", "wait 4");
             Assert.Equal(6, Named("SecurityBot").Length);
