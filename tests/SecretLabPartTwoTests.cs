@@ -44,6 +44,18 @@ namespace Tests
                 Run("wait 0.1");
             }
         }
+        // Puts the first bot at a spot, driving along dir (as it would after picking that way).
+        void SendBot(Vector3 at, Vector3 dir)
+        {
+            object b = Q<IList>("bots")[0];
+            System.Type t = b.GetType();
+            Transform bt = (Transform)t.GetField("t").GetValue(b);
+            bt.position = at;
+            bt.rotation = Quaternion.LookRotation(dir);
+            t.GetField("dir").SetValue(b, dir);
+            t.GetField("pause").SetValue(b, 0f);
+            t.GetField("travel").SetValue(b, 0f);
+        }
         static float Flat(Vector3 a, Vector3 b) { a.y = b.y = 0f; return Vector3.Distance(a, b); }
 
         // ---- S11 the glitchy door ----
@@ -83,8 +95,9 @@ namespace Tests
             Transform claw = Q<Transform>("clawRod");
             Transform[] arms = Q<Transform[]>("bigArm");
             Assert.True(Logged("The hat GRABBED it! (H again to throw)"));
-            Vector3 hat = Q<Transform>("wornHat").position;
-            Assert.True(Vector3.Distance(box.worldCenterOfMass, hat + Vector3.up * 1.4f) < 0.8f);
+            Transform hat = Q<Transform>("wornHat");
+            Vector3 ahead = Vector3.ProjectOnPlane(Host.World.Camera.transform.forward, Vector3.up).normalized;
+            Assert.True(Vector3.Distance(box.worldCenterOfMass, hat.position + Vector3.up * (0.3f * hat.localScale.y + 1.1f) + ahead * 0.4f) < 0.1f);
             Assert.True(claw.gameObject.activeSelf);
             Run("press H", "wait 0.1");
             Assert.True(Logged("THROW!"));
@@ -95,10 +108,12 @@ namespace Tests
             Assert.True(Logged("BIG ARMS! You grabbed a CAR! (B again to throw it)"));
             Assert.True(car.position.y > 3f && Flat(car.worldCenterOfMass, Me) < 2f);
             Assert.All(arms, a => Assert.True(a.gameObject.activeSelf));
-            Run("tp -44 0 785", "wait 0.1");
+            Run("press B", "wait 0.1");
+            Assert.Equal(2, Count("THROW!"));
+            Assert.True(car.velocity.x > 12f);
             Assert.All(arms, a => Assert.False(a.gameObject.activeSelf));
             Run("wait 1.5");
-            Assert.True(car.position.y < 0.05f);
+            Assert.True(car.position.y < 0.05f && car.position.x > -30f);
 
             Run("tp -40 0 768.6", "look -40 30 771", "press V");
             Assert.True(Logged("BIG ARMS: walk on ANYTHING! W A S D   (V or SPACE lets go)"));
@@ -330,21 +345,8 @@ namespace Tests
             Assert.Equal("1", Saved("doorOpen"));
         }
 
-        // Puts the first bot at a spot, driving along dir (as it would after picking that way).
-        void SendBot(Vector3 at, Vector3 dir)
-        {
-            object b = Q<IList>("bots")[0];
-            System.Type t = b.GetType();
-            Transform bt = (Transform)t.GetField("t").GetValue(b);
-            bt.position = at;
-            bt.rotation = Quaternion.LookRotation(dir);
-            t.GetField("dir").SetValue(b, dir);
-            t.GetField("pause").SetValue(b, 0f);
-            t.GetField("travel").SetValue(b, 0f);
-        }
-
         [Fact]
-        public void BotsSeeOnlyAheadAndNotThroughWallsAndTheAlarmGoesOnAfterAReload()
+        public void BotsStopAtWallsSeeOnlyAheadAndNotThroughWallsAndTheAlarmGoesOnAfterAReload()
         {
             Random.InitState(7);
             Start(With("sawDoor=1", "doorOpen=1", "caseOpen=1", "hasOrb=1"));
@@ -353,6 +355,9 @@ namespace Tests
             Assert.Single(Named("SecurityBot"));
             SendBot(new Vector3(-145f, World.BASE_Y, 896f), Vector3.back);
             Run("wait 1.5");
+            Transform bot = Named("SecurityBot").Single();
+            Assert.InRange(bot.position.z, 894.6f, 894.8f);
+            Assert.InRange(Vector3.Angle(bot.forward, Vector3.back), 20f, 90f);
             SendBot(new Vector3(-145f, World.BASE_Y, 886f), Vector3.back);
             Run("wait 1.2");
             Assert.Equal("1", Saved("hasOrb"));
