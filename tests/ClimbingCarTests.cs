@@ -21,7 +21,6 @@ namespace Tests
         private PlayerVehicleRoad Car { get { return Host.World.Car; } }
         private Vector3 CarAt { get { return Car.transform.position; } }
         private Transform Part(string name) { return Car.transform.Find(name); }
-        private int Count(string part) { return Lines.Count(l => l.Contains(part)); }
 
         [Fact]
         public void C1_LoadLogsTheKeysAndRunsOnAHiddenRunner()

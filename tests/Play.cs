@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Game;
 using Xunit;
 
@@ -37,6 +38,7 @@ namespace Tests
         }
 
         protected bool Logged(string part) { return Lines.Any(l => l.Contains(part)); }
+        protected int Count(string part) { return Lines.Count(l => l.Contains(part)); }
         protected bool OnScreen(string part) { return Host.Screen.Any(t => t.Contains(part)); }
         protected string Saved(string key)
         {
@@ -44,6 +46,17 @@ namespace Tests
             var line = File.ReadAllLines(SaveFile).FirstOrDefault(l => l.StartsWith(key + "="));
             return line?.Substring(key.Length + 1);
         }
+
+        // The running Secret Lab Quest, and a private field of it, to see its objects and state.
+        protected object Quest
+        {
+            get
+            {
+                object plugin = Host.Plugins.First(p => p.GetType().Name == "SecretLabPlugin");
+                return plugin.GetType().GetField("quest", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(plugin);
+            }
+        }
+        protected T Q<T>(string field) { return (T)Quest.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Quest); }
 
         public void Dispose()
         {

@@ -24,19 +24,8 @@ namespace Tests
         private void AtPanel() { Go(CABIN, Q<Transform>("panelRoot").position); }
         private void AtTable() { Go(Lab(-3.5f, 0f, 10.6f), Lab(-3.5f, 1.1f, 12f)); }
 
-        private object Quest
-        {
-            get
-            {
-                object plugin = Host.Plugins.First(p => p.GetType().Name == "SecretLabPlugin");
-                return plugin.GetType().GetField("quest", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(plugin);
-            }
-        }
-        // A private field of the running Quest, to see its objects and state.
-        private T Q<T>(string field) { return (T)Quest.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Quest); }
         private bool Shown(string field) { return Q<Transform>(field).gameObject.activeInHierarchy; }
         private string Map { get { return File.Exists(MapFile) ? File.ReadAllText(MapFile) : ""; } }
-        private int Count(string part) { return Lines.Count(l => l.Contains(part)); }
         private static void Near(Vector3 want, Vector3 got, float tol = 0.02f) { Assert.True(Vector3.Distance(want, got) < tol, "want " + want + " got " + got); }
 
         private static void Box(string name, Transform parent, Vector3 at, float size)

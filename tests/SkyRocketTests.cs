@@ -23,7 +23,6 @@ namespace Tests
         }
         Vector3 Me { get { return Host.World.PlayerPos; } }
         Rigidbody Car { get { return Host.World.Car.GetComponent<Rigidbody>(); } }
-        int Count(string part) { return Lines.Count(l => l.Contains(part)); }
 
         // Drives the car onto the base floor, builds the jet (6), takes off (SPACE) and is put at height y.
         Transform FlyHigh(float y = 420f)
