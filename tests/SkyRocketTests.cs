@@ -142,9 +142,14 @@ namespace Tests
         [Fact]
         public void LeavingTheLandingWaitsSixSecondsBeforeTheCarDocksAgain()
         {
+            // Flown in with W held (as when flying forward), the car stays docked; a new press of W undocks.
             Transform rocket = FlyHigh();
+            Run("down W");
             Dock(rocket, REAL_LANDING);
-            Run("press SPACE", "wait 0.5");
+            Assert.True(Logged("DOCKED! Press 7"));
+            Assert.False(Logged("Bye bye, rocket!"));
+            Assert.True(Car.isKinematic);
+            Run("up W", "wait 0.1", "press W", "wait 0.5");
             Assert.True(Logged("Bye bye, rocket! (flying again)"));
             Assert.False(Car.isKinematic);
 
@@ -154,6 +159,8 @@ namespace Tests
             Dock(rocket, REAL_LANDING);
             Assert.Equal(2, Count("DOCKED! Press 7"));
             Assert.True(Car.isKinematic);
+            Run("press SPACE", "wait 0.5");
+            Assert.Equal(2, Count("Bye bye, rocket!"));
         }
 
         [Fact]

@@ -1382,6 +1382,7 @@ namespace SolviZa
             dockPos = spot - dockRot * Vector3.Scale(cen, ls);
             // Docking cancels any coast and any flight home.
             docked = true; goingHome = false; coastT = 0f;
+            Keys.Pressed(87);   // W is only read with Down in flight: take its state, so a held W is no new press
             Say("DOCKED at the MOON ROCKET!", 4f);
         }
         public void Undock(string why)
