@@ -112,16 +112,8 @@ namespace Game
         public PlayerCharacter Player { get { return World.Player; } }
         public PlayerVehicleRoad Driving { get { return World.Driving; } }
 
-        // The texts drawn on screen in the last frame, in draw order (empty boxes left out).
-        public List<string> Screen
-        {
-            get
-            {
-                List<string> s = new List<string>();
-                foreach (string t in Engine.ScreenText) if (!string.IsNullOrEmpty(t)) s.Add(t);
-                return s;
-            }
-        }
+        // The texts drawn on screen in the last frame, in draw order (the GUI leaves empty boxes out).
+        public List<string> Screen { get { return new List<string>(Engine.ScreenText); } }
 
         // ---- frames and keys ----
 

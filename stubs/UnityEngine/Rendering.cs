@@ -161,14 +161,7 @@ namespace UnityEngine
         }
         public virtual Bounds bounds { get { return new Bounds(transform.position, Vector3.zero); } }
 
-        internal static Bounds WorldBox(Transform t, Bounds local)
-        {
-            var b = new Bounds(t.TransformPoint(local.center), Vector3.zero);
-            var e = local.extents;
-            for (int i = 0; i < 8; i++)
-                b.Encapsulate(t.TransformPoint(local.center + new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z)));
-            return b;
-        }
+        internal static Bounds WorldBox(Transform t, Bounds local) { return Physics.Around(t, local.center, local.size, Vector3.zero, Quaternion.identity); }
     }
 
     public class MeshRenderer : Renderer
