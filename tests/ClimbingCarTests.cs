@@ -154,7 +154,7 @@ namespace Tests
             InCar();
             Run("look -40 10 770", "press 3", "wait 0.4");
             Assert.True(Logged("Climbing Car: SENTRY STAND UP! Aiming..."));
-            Transform pod = Object.FindObjectsOfType<Transform>().Single(t => t.name == "Pod");
+            Transform pod = Named("Pod").Single();
             Assert.True(pod.gameObject.activeInHierarchy);
             Assert.True(pod.position.y > CarAt.y + 2.5f);       // on the raised turret
             Run("wait 1");
@@ -183,7 +183,7 @@ namespace Tests
             Run("wait 0.9");
             Assert.True(Logged("Climbing Car: SENTRY STAND UP! Aiming..."));
             Run("wait 1");
-            Transform pod = Object.FindObjectsOfType<Transform>().Single(t => t.name == "Pod");
+            Transform pod = Named("Pod").Single();
             Assert.True(Logged("HOOKED!"));
             Assert.True(Vector3.Distance(pod.position, new Vector3(-40f, 0.35f, 745f)) < 0.1f);
             Run("press 4", "wait 0.1");

@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using Game;
+using UnityEngine;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -36,6 +37,9 @@ namespace Tests
         {
             foreach (var c in commands) Assert.True(Host.Run(c), "command failed: " + c);
         }
+
+        protected Vector3 Me { get { return Host.World.PlayerPos; } }
+        protected Transform[] Named(string name) { return UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.name == name).ToArray(); }
 
         protected bool Logged(string part) { return Lines.Any(l => l.Contains(part)); }
         protected int Count(string part) { return Lines.Count(l => l.Contains(part)); }

@@ -149,7 +149,7 @@ namespace Tests
             Run("wait 1.7");
             Assert.True(OnScreen("WHOOOOOSH!!!") && OnScreen("-85 m"));
             Run("wait 1.9");
-            Near(Lab(0f, 1f, -7.2f), Host.World.PlayerPos, 0.2f);
+            Near(Lab(0f, 1f, -7.2f), Me, 0.2f);
             Assert.Equal("1", Saved("visitedLab"));
             Run("wait 1.2");
             Assert.Equal(1, Count("A SECRET LAB... under the island!"));
@@ -160,10 +160,10 @@ namespace Tests
             Run("press J", "wait 1");
             Assert.True(OnScreen("Going UP..."));
             Run("wait 1.3");
-            Near(CABIN + Vector3.up * (0.15f + World.HIP), Host.World.PlayerPos);
+            Near(CABIN + Vector3.up * (0.15f + World.HIP), Me);
             Run("wait 1");
             Assert.Equal(0, Q<int>("ride"));
-            Near(CABIN + Vector3.up * (0.15f + World.HIP), Host.World.PlayerPos);
+            Near(CABIN + Vector3.up * (0.15f + World.HIP), Me);
         }
 
         [Fact]
@@ -271,7 +271,7 @@ namespace Tests
             float size = 0.6f / 0.62f;
             Assert.Equal(size, hat.localScale.x, 3);
             Near(head.position + Vector3.up * (0.3f - 0.06f * size), hat.position, 0.005f);
-            Run("look " + P(Host.World.PlayerPos + new Vector3(10f, 0f, 0f)), "wait 0.1");
+            Run("look " + P(Me + new Vector3(10f, 0f, 0f)), "wait 0.1");
             Near(Vector3.right, hat.forward, 0.01f);
             float y = hat.position.y;
             Run("press ]", "wait 0.1");
@@ -423,7 +423,7 @@ namespace Tests
             Assert.Equal(1, Count("...nothing is happening?"));
             Assert.True(OnScreen("...slowing down...") && OnScreen("-113 m"));
             Assert.Equal(1, Q<int>("ride"));
-            Near(Lab(0f, 1f, -7.2f), Host.World.PlayerPos, 0.2f);
+            Near(Lab(0f, 1f, -7.2f), Me, 0.2f);
             Run("wait 1.2");
             Assert.Equal(0, Q<int>("ride"));
             Assert.False(Logged("A SECRET LAB"));

@@ -21,8 +21,6 @@ namespace Tests
         const string BeforeDoor = "tp -141.5 223.6 891.7", LookAtDoor = "look -141.2 224.8 893.72";
         const string AtCase = "tp -141.4 223.6 899.4", LookAtCase = "look -141.4 224.6 901.4";
 
-        Vector3 Me { get { return Host.World.PlayerPos; } }
-        Transform[] Named(string name) { return Object.FindObjectsOfType<Transform>().Where(t => t.name == name).ToArray(); }
         // The game's big elevator carries its cabin, with the player on its floor, up to each height.
         void RideBigLift(params float[] heights)
         {

@@ -21,7 +21,6 @@ namespace Tests
         {
             return Shaker(rocket).Cast<Transform>().Where(t => t.name == name && Mathf.Abs(t.localScale.x - scaleX) < 0.01f).ToList();
         }
-        Vector3 Me { get { return Host.World.PlayerPos; } }
         Rigidbody Car { get { return Host.World.Car.GetComponent<Rigidbody>(); } }
 
         // Drives the car onto the base floor, builds the jet (6), takes off (SPACE) and is put at height y.
