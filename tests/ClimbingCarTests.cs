@@ -336,15 +336,15 @@ namespace Tests
             }
             Run("press 1", "wait 0.1");
             Assert.True(Logged("Climbing Car: The truck back is too damaged! (fix your car)"));
-            Run("press 6", "wait 5.4", "damage 5", "wait 1");
-            Assert.True(Logged("Climbing Car: The jet is too wrecked! Jet mode off."));
-            Assert.True(OnScreen("6  jet (BROKEN: 90% damage)"));
+            Run("press 6", "wait 5.4", "damage 5", "wait 0.5");   // the damage eases in over 0.42 s: the last pieces are in the air
             Rigidbody[] pieces = Object.FindObjectsOfType<Rigidbody>().Where(r => r.name.EndsWith("(Clone)")).ToArray();
             Assert.NotEmpty(pieces);
             Assert.All(pieces, p => Assert.Null(p.transform.parent));
             float[] y = pieces.Select(p => p.position.y).ToArray();
             Run("wait 0.5");
             Assert.Contains(pieces.Select((p, i) => y[i] - p.position.y), d => d > 0.1f);   // they fall
+            Assert.True(Logged("Climbing Car: The jet is too wrecked! Jet mode off."));
+            Assert.True(OnScreen("6  jet (BROKEN: 90% damage)"));
             Run("press 6", "wait 0.1");
             Assert.True(Logged("Climbing Car: The jet is too wrecked to fly! (fix your car)"));
         }
