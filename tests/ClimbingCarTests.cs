@@ -235,7 +235,10 @@ namespace Tests
             InCar();
             Run("press 5", "wait 0.1");
             Assert.True(Logged("Climbing Car: Raft mode only works in the WATER!"));
-            Run("tp -40 0 705", "press 5", "wait 0.5", "press 1", "wait 0.1");
+            // hooked to the wall from the lake: the raft drops the rope, and the car can break again
+            Run("tp -40 0 705", "look -40 10 770", "press 3", "wait 2", "press 5", "wait 0.5", "press 1", "wait 0.1");
+            Assert.True(Logged("[Game] Car is indestructible"));
+            Assert.True(Logged("[Game] Car can be destroyed again"));
             Assert.True(Logged("Climbing Car: Fold the raft away first (5)"));
             Run("press 5", "wait 0.5");
             Assert.True(Logged("Climbing Car: Raft folded away!"));

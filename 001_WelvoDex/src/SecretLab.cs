@@ -228,9 +228,10 @@ namespace WelvoDex
         {
             try
             {
-                // The LegacyRuntime font is tried first and Arial second, and exceptions are
-                // swallowed. If neither loads, Text returns null and callers must allow for that.
-                if (font == null) font = Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");
+                // The LegacyRuntime font is tried first and Arial second, even when the first
+                // throws; exceptions are swallowed. If neither loads, Text returns null and
+                // callers must allow for that.
+                try { if (font == null) font = Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf"); } catch { }
                 if (font == null) font = Resources.GetBuiltinResource<Font>("Arial.ttf");
             }
             catch { }

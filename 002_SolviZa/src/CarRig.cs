@@ -1821,6 +1821,7 @@ namespace SolviZa
             // An active rope is dropped and the pod flies back; a climb is ended.
             if (joint != null) { UnityEngine.Object.Destroy(joint); joint = null; retT = 0f; }
             if (mode == Mode.Climb) ExitClimb(null);
+            if (mode == Mode.Hooked) SetUnbreakable(false);
             mode = Mode.Raft;
             raftTarget = 1f;
             bedTarget = 0f;

@@ -96,7 +96,7 @@ namespace SolviZa
         Transform rocket;
         /// <summary>
         /// The cyan jet spheres, switched off at blast-off and handed to SkyRocketSpin. Remove
-        /// clears the list so a new rocket starts with none.
+        /// and StartTravel clear the list so a new rocket starts with none.
         /// </summary>
         readonly List<Transform> hoverJets = new List<Transform>();
         /// <summary>
@@ -501,6 +501,7 @@ namespace SolviZa
             // Destroying the rocket here is why Tick exempts Travel from its missing-rocket check.
             if (rocket != null) Destroy(rocket.gameObject);
             rocket = null;
+            hoverJets.Clear();
             asked = false;
             Go(S.Travel);
         }
