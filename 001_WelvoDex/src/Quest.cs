@@ -23,9 +23,6 @@ namespace WelvoDex
 /// the orb past the security bots and put it in your car.
 public class Quest : MonoBehaviour
 {
-    // Windows virtual-key codes, as Keys takes them
-    private const int KEY_ESCAPE = 27, KEY_F12 = 123, KEY_OPEN_BRACKET = 219, KEY_CLOSE_BRACKET = 221;
-
     /// <summary>
     /// Every quest flag and saved value, keyed by name. Flags are the string "1" when set and
     /// absent otherwise; "hatLift" and "boxAt" hold invariant-culture numbers. The whole dictionary
@@ -1231,7 +1228,7 @@ public class Quest : MonoBehaviour
             if (me == null || hip == null) FindMe();
         }
         // F12 writes the time and the player's position into the map notes.
-        if (Keys.Pressed(KEY_F12))
+        if (Keys.Pressed(Keys.F12))
             SecretLabPlugin.Inst?.MapNote("PHOTO " + System.DateTime.Now.ToString("HH:mm:ss") + " | pos " + V(MyPos()));
         slowT -= dt;
         // These searches scan the scene and run once a second instead of every frame.
@@ -1286,14 +1283,14 @@ public class Quest : MonoBehaviour
             wornHat.localScale = Vector3.one * size;
             // Each press moves the hat by 0.04 and saves at once, so the fine tune survives a
             // restart.
-            if (Keys.Pressed(KEY_CLOSE_BRACKET))
+            if (Keys.Pressed(Keys.RBRACKET))
             {
                 hatLift += 0.04f;
                 save["hatLift"] = hatLift.ToString(CultureInfo.InvariantCulture);
                 Save();
                 Say("Hat up!", 1.2f);
             }
-            if (Keys.Pressed(KEY_OPEN_BRACKET))
+            if (Keys.Pressed(Keys.LBRACKET))
             {
                 hatLift -= 0.04f;
                 save["hatLift"] = hatLift.ToString(CultureInfo.InvariantCulture);
@@ -1349,7 +1346,7 @@ public class Quest : MonoBehaviour
         }
 
         // ---- J: use ----
-        if (Keys.Pressed('J'))
+        if (Keys.Pressed(Keys.J))
         {
             // J acts in order of priority: close the popup, use the aimed Thing, take the right
             // tube, search for the box.
@@ -1379,7 +1376,7 @@ public class Quest : MonoBehaviour
             }
         }
         // Escape closes a popup as well as J.
-        if (popText != null && Keys.Pressed(KEY_ESCAPE)) popText = null;
+        if (popText != null && Keys.Pressed(Keys.ESC)) popText = null;
     }
 
     /// <summary>
@@ -1905,7 +1902,6 @@ public class Quest : MonoBehaviour
     /// </summary>
     private float spawnT;
 
-    // ========= part 2b: the tools =========
     private float bigFindT;
     /// <summary>
     /// The live security bots, both patrol and jumper bots.
@@ -2168,7 +2164,7 @@ public class Quest : MonoBehaviour
         orbCase.position = OnFloor(ORB_AT);
     }
 
-    // ========= 1: grabbing things with your HAT =========
+    // ========= grabbing things with your HAT =========
 
     private void DropHeld() { heldSmall = null; heldCar = null; if (walking) StopWalk(); }
 
@@ -2192,7 +2188,7 @@ public class Quest : MonoBehaviour
         Vector3 fwd = cam0 != null ? cam0.transform.forward : Vector3.forward;
 
         // ---- H: grab / throw a small thing ----
-        if (Keys.Pressed('H'))
+        if (Keys.Pressed(Keys.H))
         {
             // H throws what is held, at 12 m/s.
             if (heldSmall != null) { Throw(heldSmall, fwd, 12f); heldSmall = null; }
@@ -2205,7 +2201,7 @@ public class Quest : MonoBehaviour
             }
         }
         // ---- B: grab / throw a CAR, with the BIG ARMS ----
-        if (Keys.Pressed('B'))
+        if (Keys.Pressed(Keys.B))
         {
             // B throws the held car, at 16 m/s.
             if (heldCar != null) { Throw(heldCar, fwd, 16f); heldCar = null; }
@@ -2218,9 +2214,9 @@ public class Quest : MonoBehaviour
             }
         }
         // ---- V: WALK on anything (the spider feet) ----
-        bool walkPress = Keys.Pressed('V');
+        bool walkPress = Keys.Pressed(Keys.V);
         // Space only lets go while walking; it is not used otherwise here.
-        bool stopWalk = Keys.Pressed(' ');
+        bool stopWalk = Keys.Pressed(Keys.SPACE);
         // V toggles walking on and off.
         if (walkPress) { if (walking) StopWalk(); else StartWalk(); }
         else if (walking && stopWalk) StopWalk();
@@ -2293,8 +2289,8 @@ public class Quest : MonoBehaviour
         if (f.sqrMagnitude < 0.01f) f = Vector3.ProjectOnPlane(cam.transform.up, n);
         f.Normalize();
         r.Normalize();
-        Vector3 d = f * ((Keys.Down('W') ? 1f : 0f) - (Keys.Down('S') ? 1f : 0f))
-                  + r * ((Keys.Down('D') ? 1f : 0f) - (Keys.Down('A') ? 1f : 0f));
+        Vector3 d = f * ((Keys.Down(Keys.W) ? 1f : 0f) - (Keys.Down(Keys.S) ? 1f : 0f))
+                  + r * ((Keys.Down(Keys.D) ? 1f : 0f) - (Keys.Down(Keys.A) ? 1f : 0f));
         // W and D together give a length of about 1.41, which is cut to 1, so diagonals are no
         // faster.
         return d.sqrMagnitude > 1f ? d.normalized : d;
@@ -2441,7 +2437,7 @@ public class Quest : MonoBehaviour
         rb.angularVelocity *= 0.85f;
     }
 
-    // ========= 3: the BIG ARMS actually hold the thing =========
+    // ========= the BIG ARMS actually hold the thing =========
     // Each arm is two rods, shoulder to elbow and elbow to hand, with a claw at the hand.
     private void HideArms()
     {
@@ -2513,7 +2509,7 @@ public class Quest : MonoBehaviour
         }
     }
 
-    // ========= 4: the hat's USB arm OVERRIDES the glitchy door =========
+    // ========= the hat's USB arm OVERRIDES the glitchy door =========
 
     private float usbT = -1f;
 
@@ -2552,7 +2548,7 @@ public class Quest : MonoBehaviour
         }
     }
 
-    // ========= 2: the orb =========
+    // ========= the orb =========
 
     private void OrbTick(float dt)
     {
@@ -2653,21 +2649,21 @@ public class Quest : MonoBehaviour
     private void SneakTick(float dt)
     {
         // The player's position for this frame.
-        Vector3 me2 = MyPos();
+        Vector3 here = MyPos();
         // the JUMPERS: you ride the big lift up, they can't follow
         if (bigLift != null)
         {
             // The lift test is only made once the big elevator has been found.
-            bool inLift = InBigLift(me2);
+            bool inLift = InBigLift(here);
             // Stepping into the cabin below y 200 swaps the patrol bots for the jumpers.
-            if (!jumpers && inLift && me2.y < 200f) StartJumpers(); // stepped in at the BOTTOM
-            if (jumpers && !saidJump && me2.y > BIG_FLOOR1.y + 3f)
+            if (!jumpers && inLift && here.y < 200f) StartJumpers(); // stepped in at the BOTTOM
+            if (jumpers && !saidJump && here.y > BIG_FLOOR1.y + 3f)
             { saidJump = true; Say("The bots look up at you and JUMP... but they can't get up! You're using the elevator!", 6f); }
             // stepped back out at the BOTTOM: the chase starts again
-            if (jumpers && me2.y < 200f && !inLift && Vector3.Distance(me2, BIG_FLOOR1) > 12f) ClearBots();
+            if (jumpers && here.y < 200f && !inLift && Vector3.Distance(here, BIG_FLOOR1) > 12f) ClearBots();
         }
         // ESCAPED: high enough, or away from the base
-        if (me != null && ((jumpers && me2.y > 235f) || me2.y > 238f || !NearBase()))
+        if (me != null && ((jumpers && here.y > 235f) || here.y > 238f || !NearBase()))
         {
             // The escape comes at y 235 when riding past the jumpers, y 238 otherwise, or on
             // leaving the base area; me must be set, so the fallback positions cannot trigger it.
@@ -2685,7 +2681,7 @@ public class Quest : MonoBehaviour
         if (!jumpers && spawnT <= 0f && live < 5 && NearBase())
         {
             spawnT = 4f;
-            TrySpawnBot(me2);
+            TrySpawnBot(here);
         }
         // patrol / react
         for (int i = bots.Count - 1; i >= 0; i--)
@@ -2694,10 +2690,10 @@ public class Quest : MonoBehaviour
             Bot b = bots[i];
             if (b.t == null) { bots.RemoveAt(i); continue; }
             // Patrol bots more than 30 m away are destroyed; jumpers stay.
-            if (!b.jumper && Vector3.Distance(b.t.position, me2) > 30f)
+            if (!b.jumper && Vector3.Distance(b.t.position, here) > 30f)
             { Destroy(b.t.gameObject); bots.RemoveAt(i); continue; }
             // Caught has already cleared the list, so the loop must stop at once.
-            if (BotTick(b, dt, me2)) { return; } // Caught cleared the list
+            if (BotTick(b, dt, here)) { return; } // Caught cleared the list
         }
     }
 
@@ -2820,11 +2816,11 @@ public class Quest : MonoBehaviour
         Vector3 eye = b.t.position + Vector3.up * 0.6f;
         // The bot sees from 0.6 m above its base.
         Vector3 toP = player - eye;
-        float dist2 = toP.magnitude;
+        float dist = toP.magnitude;
         // It sees the player when nearly full size, within 9 m, within 40 degrees of its forward
         // and with no wall in between; the wall check ends 0.6 m short of the player.
-        bool seenNow = b.grow > 0.9f && dist2 < 9f && Vector3.Angle(b.t.forward, toP) < 40f
-            && !CastWorld(eye, toP, Mathf.Max(0.1f, dist2 - 0.6f), out _);
+        bool seenNow = b.grow > 0.9f && dist < 9f && Vector3.Angle(b.t.forward, toP) < 40f
+            && !CastWorld(eye, toP, Mathf.Max(0.1f, dist - 0.6f), out _);
         // For example 0.5 s of being seen, then 0.3 s hidden, leaves 0.2 s.
         b.seen = seenNow ? b.seen + dt : Mathf.Max(0f, b.seen - dt);
         if (b.bang != null) b.bang.gameObject.SetActive(b.seen > 0.05f);
@@ -2953,7 +2949,7 @@ public class Quest : MonoBehaviour
         bool any = false;
         foreach (Renderer r in ct.GetComponentsInChildren<Renderer>())
             if (r != null && !(me != null && r.transform.IsChildOf(me.transform))) { if (!any) { ob = r.bounds; any = true; } else ob.Encapsulate(r.bounds); }
-        Vector3 o2 = ob.center;
+        Vector3 mid = ob.center;
         Vector3 fw = ct.forward, rt = ct.right, up = ct.up;
         // The parts are placed at 80% of the box's half width and half length.
         float hw = ob.extents.x * 0.8f, hl = ob.extents.z * 0.8f;
@@ -2961,16 +2957,16 @@ public class Quest : MonoBehaviour
         // s is -1 then +1: a fender, a workbench and two pistons on each side.
         for (int s = -1; s <= 1; s += 2)
         {
-            Part(PrimitiveType.Cube, o2 + rt * s * (hw + 1.2f), new Vector3(2.4f, 0.08f, 1.3f), new Color(0.82f, 0.84f, 0.88f), carRot);      // fender
-            Part(PrimitiveType.Cube, o2 + rt * s * (hw + 0.7f) - up * ob.extents.y * 0.6f, new Vector3(1.4f, 0.08f, hl * 2f), WOOD, carRot); // workbench
-            Part(PrimitiveType.Cylinder, o2 + rt * s * (hw + 0.4f) + fw * hl * 0.7f - up * ob.extents.y * 0.6f, new Vector3(0.25f, 0.7f, 0.25f), DARK, carRot * Quaternion.Euler(0, 0, s * 50f));
-            Part(PrimitiveType.Cylinder, o2 + rt * s * (hw + 0.4f) - fw * hl * 0.7f - up * ob.extents.y * 0.6f, new Vector3(0.25f, 0.7f, 0.25f), DARK, carRot * Quaternion.Euler(0, 0, s * 50f));
+            Part(PrimitiveType.Cube, mid + rt * s * (hw + 1.2f), new Vector3(2.4f, 0.08f, 1.3f), new Color(0.82f, 0.84f, 0.88f), carRot);      // fender
+            Part(PrimitiveType.Cube, mid + rt * s * (hw + 0.7f) - up * ob.extents.y * 0.6f, new Vector3(1.4f, 0.08f, hl * 2f), WOOD, carRot); // workbench
+            Part(PrimitiveType.Cylinder, mid + rt * s * (hw + 0.4f) + fw * hl * 0.7f - up * ob.extents.y * 0.6f, new Vector3(0.25f, 0.7f, 0.25f), DARK, carRot * Quaternion.Euler(0, 0, s * 50f));
+            Part(PrimitiveType.Cylinder, mid + rt * s * (hw + 0.4f) - fw * hl * 0.7f - up * ob.extents.y * 0.6f, new Vector3(0.25f, 0.7f, 0.25f), DARK, carRot * Quaternion.Euler(0, 0, s * 50f));
         }
         // The last four parts go behind or on top of the car.
-        Part(PrimitiveType.Cylinder, o2 - fw * (hl + 0.9f) + up * 0.4f, new Vector3(0.9f, 0.9f, 0.9f), GLITCH, carRot * Quaternion.Euler(90, 0, 0)); // rocket
-        Part(PrimitiveType.Sphere, o2 + up * (ob.extents.y + 0.3f), new Vector3(0.5f, 0.4f, 0.7f), RED, carRot);                                        // sensor
-        Part(PrimitiveType.Cube, o2 - fw * (hl + 0.8f) + up * ob.extents.y * 0.5f, new Vector3(hw * 2.4f, 0.05f, 1.6f), BLUE, carRot * Quaternion.Euler(15, 0, 0)); // ramp
-        Part(PrimitiveType.Cube, o2 - fw * (hl + 1f) - up * ob.extents.y * 0.3f, new Vector3(hw * 2f, 0.5f, 1.8f), new Color(0.95f, 0.55f, 0.12f), carRot);       // orange box
+        Part(PrimitiveType.Cylinder, mid - fw * (hl + 0.9f) + up * 0.4f, new Vector3(0.9f, 0.9f, 0.9f), GLITCH, carRot * Quaternion.Euler(90, 0, 0)); // rocket
+        Part(PrimitiveType.Sphere, mid + up * (ob.extents.y + 0.3f), new Vector3(0.5f, 0.4f, 0.7f), RED, carRot);                                        // sensor
+        Part(PrimitiveType.Cube, mid - fw * (hl + 0.8f) + up * ob.extents.y * 0.5f, new Vector3(hw * 2.4f, 0.05f, 1.6f), BLUE, carRot * Quaternion.Euler(15, 0, 0)); // ramp
+        Part(PrimitiveType.Cube, mid - fw * (hl + 1f) - up * ob.extents.y * 0.3f, new Vector3(hw * 2f, 0.5f, 1.8f), new Color(0.95f, 0.55f, 0.12f), carRot);       // orange box
     }
 
     // ========= the objective rows once the hat is on, and the part 2 screen =========
@@ -3056,15 +3052,15 @@ public class Quest : MonoBehaviour
     {
         // Writes the highest point reached, and a list of the scene transitions and large
         // rocket-named objects found, to the map notes.
-        Vector3 me3 = MyPos();
-        if (me != null) maxY = Mathf.Max(maxY, me3.y);
+        Vector3 here = MyPos();
+        if (me != null) maxY = Mathf.Max(maxY, here.y);
         // a new height only when it is at least 50 m above the last one noted
         if (maxY > loggedY + 50f)
         {
             // Noted only after climbing 50 m above the last noted height.
             loggedY = maxY;
             SecretLabPlugin.Inst?.MapNote("ALTITUDE: highest so far y " + maxY.ToString("0") + " at "
-                + V(me3) + " (" + System.DateTime.Now.ToString("HH:mm:ss") + ")");
+                + V(here) + " (" + System.DateTime.Now.ToString("HH:mm:ss") + ")");
         }
         scoutT -= dt;
         if (scoutT > 0f) return;
@@ -3103,7 +3099,7 @@ public class Quest : MonoBehaviour
                     Component tr = Reflect.Get(c, "sceneTransition") as Component;
                     if (tr != null) o.AppendLine("     -> sceneTransition " + PathOf(tr.transform));
                     Transform sp = Reflect.Get(c, "spawnTransform") as Transform;
-                    if (sp != null) o.AppendLine("     -> spawnTransform " + PathOf(sp.transform) + " at " + V(sp.transform.position));
+                    if (sp != null) o.AppendLine("     -> spawnTransform " + PathOf(sp) + " at " + V(sp.position));
                 }
             }
         }

@@ -82,7 +82,7 @@ namespace WelvoDex
             // declared on a base class are found too.
             for (; t != null; t = t.BaseType)
             {
-                var f = t.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly);
+                var f = t.GetField(name, All | BindingFlags.DeclaredOnly);
                 if (f != null) return f;
             }
             return null;
@@ -100,9 +100,7 @@ namespace WelvoDex
         {
             if (o == null) return null;
             // Only a parameterless overload can match, and a missing method gives null.
-            var m = o.GetType().GetMethod(method,
-                BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public,
-                null, Type.EmptyTypes, null);
+            var m = o.GetType().GetMethod(method, All, null, Type.EmptyTypes, null);
             return m == null ? null : m.Invoke(o, null);
         }
 
@@ -115,9 +113,7 @@ namespace WelvoDex
                 // Any doubt counts as local: a null networkObject, a missing IsOwner or an
                 // exception all return true.
                 if (no == null) return true;
-                var m = no.GetType().GetMethod("IsOwner",
-                    BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public,
-                    null, Type.EmptyTypes, null);
+                var m = no.GetType().GetMethod("IsOwner", All, null, Type.EmptyTypes, null);
                 return m == null || (bool)m.Invoke(no, null);
             }
             catch { return true; }
