@@ -372,8 +372,7 @@ namespace SolviZa
         const float FALL_WAIT = 1.5f;
         const float RAFT_SPEED = 9f;
         /// <summary>
-        /// Angle of the upper leg bone above the side direction. The same value is also the yaw
-        /// rate, in degrees per second, for the raft and the flight home.
+        /// Angle of the upper leg bone above the side direction.
         /// </summary>
         const float LEG_UP_DEG = 55f;
 
@@ -498,7 +497,7 @@ namespace SolviZa
             // hover is 2.3.
             halfH = (lb.center.y - lb.min.y) * ls.y;
             halfLen = lb.extents.z * ls.z;
-            hover = halfH + FALL_WAIT;
+            hover = halfH + 1.5f;
             roofL = new Vector3(lb.center.x, lb.max.y, lb.center.z);
 
             // The wheels, so the legs can land under the feet.
@@ -613,9 +612,9 @@ namespace SolviZa
             bedRoot.localScale = new Vector3(1f / Mathf.Max(ls.x, 0.01f), 1f / Mathf.Max(ls.y, 0.01f), 1f / Mathf.Max(ls.z, 0.01f));
 
             float w = lb.size.x * ls.x * 0.92f;   // width of the bed
-            // The bed is as long as the car's length times BED_BREAKS (0.6). For a 4 m car that is
+            // The bed is as long as the car's length times 0.6. For a 4 m car that is
             // 2.4 m.
-            float h = lb.size.z * ls.z * BED_BREAKS;   // length of the bed
+            float h = lb.size.z * ls.z * 0.6f;   // length of the bed
             float th = 0.55f;                            // height of the sides
 
             // Unfolded: the bed sticks out behind the vehicle.
@@ -642,12 +641,12 @@ namespace SolviZa
             // A reflector at each end of the rear edge, and a support leg on each side.
             for (int side = -1; side <= 1; side += 2)
             {
-                Piece(new Vector3(side * (w / 2f - 0.15f), th * BED_BREAKS, -h - 0.05f), new Vector3(0.18f, 0.1f, 0.03f), RED, false);
+                Piece(new Vector3(side * (w / 2f - 0.15f), th * 0.6f, -h - 0.05f), new Vector3(0.18f, 0.1f, 0.03f), RED, false);
 
                 GameObject leg = Prim(PrimitiveType.Cylinder, bedRoot, DARK, false);
                 leg.transform.localPosition = new Vector3(side * (w / 2f - 0.1f), -0.25f, -h * 0.75f);
                 leg.transform.localRotation = Quaternion.Euler(0f, 0f, 90f);
-                leg.transform.localScale = new Vector3(BED_BREAKS, 0.12f, BED_BREAKS);
+                leg.transform.localScale = new Vector3(0.6f, 0.12f, 0.6f);
             }
 
             // Stays hidden until bedK rises above 0.01.
@@ -865,7 +864,7 @@ namespace SolviZa
             }
             // dmg eases toward the target at 0.6 per second, so a jump from 0 to 0.6 shows over
             // one second and repairs fade back out the same way.
-            dmg = Mathf.MoveTowards(dmg, dmgTarget, dt * BED_BREAKS);
+            dmg = Mathf.MoveTowards(dmg, dmgTarget, dt * 0.6f);
             // Repaints only after dmg has moved at least 0.01 since the last repaint.
             if (Mathf.Abs(dmg - dmgShown) < 0.01f) return;
             dmgShown = dmg;
@@ -937,25 +936,25 @@ namespace SolviZa
 
             // Stages in seconds of jt: engine out 0–0.8, wings level 0.8–1.5, ropes 1.5–2.1,
             // outline 2.1–2.8, slow parts 2.8–4, nose stick 4–4.5, ropes and outline fade 4.5–5.2.
-            float rotate = Step(0f, 0.8f), grow = Step(0.8f, FALL_WAIT), wings = Step(FALL_WAIT, 2.1f);
-            float stick = Step(2.1f, 2.8f), thrust = Step(2.8f, 4f), short_ = Step(4f, 4.5f), done = Step(4.5f, JET_TIME);
+            float engineK = Step(0f, 0.8f), wingK = Step(0.8f, 1.5f), ropeK = Step(1.5f, 2.1f);
+            float outlineK = Step(2.1f, 2.8f), partsK = Step(2.8f, 4f), stickK = Step(4f, 4.5f), done = Step(4.5f, JET_TIME);
 
             if (active)
             {
                 // the engine drops down out of the back
-                jetEngine.localPosition = Vector3.Lerp(engineIn, engineOut, rotate);
-                jetEngine.localScale = Vector3.one * Mathf.Lerp(0.25f, 1f, rotate);
+                jetEngine.localPosition = Vector3.Lerp(engineIn, engineOut, engineK);
+                jetEngine.localScale = Vector3.one * Mathf.Lerp(0.25f, 1f, engineK);
 
                 // wings swing from upright (90 deg) out level
                 for (int k = 0; k < 2; ++k)
-                    wingPivots[k].localRotation = Quaternion.Euler(0f, 0f, (k == 0 ? HOOK_RANGE : -HOOK_RANGE) * (1f - grow));
+                    wingPivots[k].localRotation = Quaternion.Euler(0f, 0f, (k == 0 ? 90f : -90f) * (1f - wingK));
 
                 // Slow parts keep a tiny nonzero scale before their stage, so they are never
                 // scaled to exactly zero.
-                for (int k = 0; k < slowParts.Count; ++k) slowParts[k].localScale = slowScales[k] * Mathf.Max(0.001f, thrust);
-                noseStick.localPosition = Vector3.Lerp(stickIn, stickOut, short_);
+                for (int k = 0; k < slowParts.Count; ++k) slowParts[k].localScale = slowScales[k] * Mathf.Max(0.001f, partsK);
+                noseStick.localPosition = Vector3.Lerp(stickIn, stickOut, stickK);
                 // The stick is shown only once it has started to slide out.
-                noseStick.gameObject.SetActive(short_ > 0.01f);
+                noseStick.gameObject.SetActive(stickK > 0.01f);
 
                 // the flame shows once the jet is built, and sputters when damaged
                 bool f = jt >= JET_TIME - 0.01f && mode == Mode.Jet && (flying || flame > 0.5f);
@@ -974,7 +973,7 @@ namespace SolviZa
                 if (lr == null) continue;
                 // The ropes grow from the tips during the 1.5–2.1 s stage and pull back during the
                 // final stage.
-                float attach = wings * (1f - done);
+                float attach = ropeK * (1f - done);
                 lr.enabled = active && attach > 0.01f;
                 if (lr.enabled)
                 {
@@ -989,7 +988,7 @@ namespace SolviZa
             if (outline != null)
             {
                 // The outline draws itself during 2.1–2.8 s and fades out over the final stage.
-                float o = stick * (1f - done);
+                float o = outlineK * (1f - done);
                 outline.enabled = active && o > 0.01f;
                 if (outline.enabled)
                 {
@@ -1019,11 +1018,11 @@ namespace SolviZa
             // Folding runs at 2 per second, so the wheels fold or unfold in half a second.
             foldK = Mathf.MoveTowards(foldK, foldTarget, dt * 2f);
             // The real wheel renderers show only when the wheels are fully unfolded.
-            bool driveMode = foldK <= 0.001f;
+            bool unfolded = foldK <= 0.001f;
 
             for (int k = 0; k < wheelRends.Count; ++k)
             {
-                foreach (Renderer r in wheelRends[k]) if (r != null && r.enabled != driveMode) r.enabled = driveMode;
+                foreach (Renderer r in wheelRends[k]) if (r != null && r.enabled != unfolded) r.enabled = unfolded;
 
                 if (k >= wheelProxy.Count || wheelProxy[k] == null) continue;
                 Transform p = wheelProxy[k];
@@ -1040,7 +1039,7 @@ namespace SolviZa
                 // The base rotation stands the cylinder up as a wheel across the car. It then tips
                 // about the car's forward axis by 90 degrees times foldK, in opposite directions
                 // on each side.
-                p.rotation = Quaternion.AngleAxis(HOOK_RANGE * foldK * s, transform.forward) * (transform.rotation * Quaternion.Euler(0f, 0f, HOOK_RANGE));
+                p.rotation = Quaternion.AngleAxis(90f * foldK * s, transform.forward) * (transform.rotation * Quaternion.Euler(0f, 0f, 90f));
                 // The disc shrinks to 60% as it folds.
                 p.localScale = new Vector3(2f * R, 0.13f, 2f * R) * Mathf.Lerp(1f, 0.6f, foldK);
             }
@@ -1068,11 +1067,11 @@ namespace SolviZa
             pod.SetParent(fx.transform, false);
             GameObject drum = Prim(PrimitiveType.Cylinder, pod, RED, false);   // the reel drum
             // The drum turns 90 degrees about x so its axis runs along the pod's z.
-            drum.transform.localRotation = Quaternion.Euler(HOOK_RANGE, 0f, 0f);
+            drum.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
             drum.transform.localScale = new Vector3(0.4f, 0.32f, 0.4f);
-            GameObject bol = Prim(PrimitiveType.Sphere, pod, STEEL, false);
-            bol.transform.localPosition = new Vector3(0f, 0f, 0.3f);
-            bol.transform.localScale = new Vector3(0.4f, 0.4f, 0.3f);
+            GameObject ball = Prim(PrimitiveType.Sphere, pod, STEEL, false);
+            ball.transform.localPosition = new Vector3(0f, 0f, 0.3f);
+            ball.transform.localScale = new Vector3(0.4f, 0.4f, 0.3f);
             GameObject nut = Prim(PrimitiveType.Sphere, pod, YELLOW, false);
             nut.transform.localPosition = new Vector3(0f, 0f, -0.33f);
             nut.transform.localScale = Vector3.one * 0.2f;
@@ -1134,8 +1133,7 @@ namespace SolviZa
                     j.localScale = Vector3.one * 0.2f;
                     leg[k][3 + i] = j;
                 }
-                Transform foot = Prim(PrimitiveType.Cylinder, fx.transform, DARK, false).transform;
-                leg[k][6] = foot;
+                leg[k][6] = Prim(PrimitiveType.Cylinder, fx.transform, DARK, false).transform;
             }
         }
 
@@ -1185,13 +1183,13 @@ namespace SolviZa
                 // are still polled, but the results are thrown away.
                 if (docked)
                 {
-                    if (Keys.Pressed(55)) { GetOut(); return; }
+                    if (Keys.Pressed(Keys.K7)) { GetOut(); return; }
                     // After an undock, keysOn stays true, so the normal key handling below also
                     // runs in this frame.
-                    if (Keys.Pressed(87) || Keys.Pressed(32)) Undock("Bye bye, rocket! (flying again)");
+                    if (Keys.Pressed(Keys.W) || Keys.Pressed(Keys.SPACE)) Undock("Bye bye, rocket! (flying again)");
                     else
                     {
-                        foreach (int key in new[] { 49, 50, 51, 52, 53, 54 }) Keys.Pressed(key);   // gadget keys do nothing while docked
+                        foreach (int key in new[] { Keys.K1, Keys.K2, Keys.K3, Keys.K4, Keys.K5, Keys.K6 }) Keys.Pressed(key);   // gadget keys do nothing while docked
                         keysOn = false;
                     }
                 }
@@ -1200,8 +1198,8 @@ namespace SolviZa
                 {
                     // Each key is polled once into a bool, so the gates below can clear a press
                     // before it is acted on.
-                    bool k1 = Keys.Pressed(49), k2 = Keys.Pressed(50), k3 = Keys.Pressed(51);
-                    bool k5 = Keys.Pressed(53), k6 = Keys.Pressed(54), space = Keys.Pressed(32);
+                    bool k1 = Keys.Pressed(Keys.K1), k2 = Keys.Pressed(Keys.K2), k3 = Keys.Pressed(Keys.K3);
+                    bool k5 = Keys.Pressed(Keys.K5), k6 = Keys.Pressed(Keys.K6), space = Keys.Pressed(Keys.SPACE);
 
                     // Past JET_BREAKS the jet key can only turn off a jet that is already on.
                     if (k6 && dmg >= JET_BREAKS && (mode != Mode.Jet || !(jetTarget > 0.5f)))
@@ -1239,7 +1237,7 @@ namespace SolviZa
                     }
 
                     // The get-out key is checked after the jet key, so both can act in one frame.
-                    if (Keys.Pressed(55)) { GetOut(); return; }
+                    if (Keys.Pressed(Keys.K7)) { GetOut(); return; }
 
                     if (mode == Mode.Jet && (k1 || k2 || k3 || k5))
                     {
@@ -1291,7 +1289,7 @@ namespace SolviZa
                     // FireGrapple ends the climb itself.
                     if (k3 && (mode == Mode.Drive || mode == Mode.Falling || mode == Mode.Climb)) FireGrapple(true);
 
-                    if (Keys.Pressed(52) && (mode == Mode.PodOut || mode == Mode.Hooked))
+                    if (Keys.Pressed(Keys.K4) && (mode == Mode.PodOut || mode == Mode.Hooked))
                     {
                         LetGo();
                         Say("Let go of the rope!", 3f);
@@ -1382,7 +1380,7 @@ namespace SolviZa
             dockPos = spot - dockRot * Vector3.Scale(cen, ls);
             // Docking cancels any coast and any flight home.
             docked = true; goingHome = false; coastT = 0f;
-            Keys.Pressed(87);   // W is only read with Down in flight: take its state, so a held W is no new press
+            Keys.Pressed(Keys.W);   // W is only read with Down in flight: take its state, so a held W is no new press
             Say("DOCKED at the MOON ROCKET!", 4f);
         }
         public void Undock(string why)
@@ -1421,23 +1419,22 @@ namespace SolviZa
             if (dist > 0.5f)
             {
                 Vector3 want = flat.normalized;
-                // Turns toward the target at 55 degrees per second. 57.29578 converts radians to
-                // degrees.
-                yaw = Mathf.MoveTowardsAngle(yaw, Mathf.Atan2(want.x, want.z) * 57.29578f, LEG_UP_DEG * dt);
+                // Turns toward the target at 55 degrees per second.
+                yaw = Mathf.MoveTowardsAngle(yaw, Mathf.Atan2(want.x, want.z) * Mathf.Rad2Deg, 55f * dt);
             }
             // Flies at 38 m/s when more than 70 m away. Closer, it flies at 0.55 of the distance,
             // never below 3 m/s; at 20 m that is 11 m/s.
-            float fwdSpeed = dist > POD_SPEED ? 38f : Mathf.Max(3f, dist * 0.55f);
+            float fwdSpeed = dist > 70f ? 38f : Mathf.Max(3f, dist * 0.55f);
             // Aims above the target: 30 m plus 12% of the distance beyond 100 m, otherwise 30% of
             // the distance. It climbs at 0.6 of the height error, clamped to -16..8 m/s; 200 m out
             // at target height wants 54 m, which gives 32.4, clamped to 8.
-            float climb = Mathf.Clamp((homeTarget.y + (dist > 100f ? 30f + dist * 0.12f : dist * 0.3f) - p.y) * BED_BREAKS, -16f, 8f);
+            float climb = Mathf.Clamp((homeTarget.y + (dist > 100f ? 30f + dist * 0.12f : dist * 0.3f) - p.y) * 0.6f, -16f, 8f);
             // Keeps climbing at 6 m/s or more when low and still far away.
             if (clearance < 12f && dist > 25f) climb = Mathf.Max(climb, 6f);   // step over buildings
 
             Vector3 aim = Quaternion.Euler(0f, yaw, 0f) * Vector3.forward;
             // Pitch follows the angle between climb and forward speed, clamped to ±30 degrees.
-            pitch = Mathf.Lerp(pitch, Mathf.Clamp(Mathf.Atan2(climb, Mathf.Max(fwdSpeed, 1f)) * 57.29578f, -30f, 30f), Mathf.Clamp01(3f * dt));
+            pitch = Mathf.Lerp(pitch, Mathf.Clamp(Mathf.Atan2(climb, Mathf.Max(fwdSpeed, 1f)) * Mathf.Rad2Deg, -30f, 30f), Mathf.Clamp01(3f * dt));
             rb.MoveRotation(Quaternion.Slerp(rb.rotation, Quaternion.Euler(-pitch, yaw, 0f), Mathf.Clamp01(5f * dt)));
             // Angular velocity is cleared each tick so collisions cannot spin the body out of the
             // set rotation.
@@ -1491,7 +1488,7 @@ namespace SolviZa
         {
             if (coastT <= 0f) return;
             coastT -= dt;
-            bool braking = driving && (Keys.Down(83) || Keys.Down(40) || Keys.Down(32));   // S, Down, Space = lose speed
+            bool braking = driving && (Keys.Down(Keys.S) || Keys.Down(Keys.DOWN) || Keys.Down(Keys.SPACE));   // S, Down, Space = lose speed
             // The held speed drops 1.2 m/s per second while coasting, or 14 when braking.
             coastSpeed = Mathf.MoveTowards(coastSpeed, 0f, (braking ? 14f : 1.2f) * dt);
 
@@ -1500,11 +1497,11 @@ namespace SolviZa
             float now = flat.magnitude;
             // The coast lasts only in Drive, Falling or a jet still on the ground, the modes where
             // physics moves the car by itself.
-            bool airborne = (mode == Mode.Drive || mode == Mode.Falling)
+            bool canCoast = (mode == Mode.Drive || mode == Mode.Falling)
                          || (mode == Mode.Jet && !flying);
             // Ends below 12 m/s, when time is up or in any other mode, and always restores the
             // default top speed.
-            if (coastSpeed < 12f || coastT <= 0f || !airborne)
+            if (coastSpeed < 12f || coastT <= 0f || !canCoast)
             {
                 coastT = 0f; TopSpeed(0f);
                 return;
@@ -1538,7 +1535,7 @@ namespace SolviZa
                 if (pvComp == null)
                 {
                     Type ty = Reflect.FindType("PlayerVehicle");
-                    if (ty != null) pvComp = GetComponent(ty) ?? (Component)GetComponentInParent(ty);
+                    if (ty != null) pvComp = GetComponent(ty) ?? GetComponentInParent(ty);
                 }
                 if (pvComp != null)
                     pvComp.GetType().GetMethod("SetIndestructable", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic,
@@ -1639,7 +1636,7 @@ namespace SolviZa
         {
             bool ready = jt >= JET_TIME - 0.01f;
             // Boost needs a driver and a finished jet.
-            bool boost = driving && ready && Keys.Down(16);
+            bool boost = driving && ready && Keys.Down(Keys.SHIFT);
 
             if (!flying)
             {
@@ -1674,9 +1671,9 @@ namespace SolviZa
             float drive = 0f, steer = 0f, lift = 0f;
             if (driving)
             {
-                drive = (Keys.Down(87) || Keys.Down(38) ? 1f : 0f) - (Keys.Down(83) || Keys.Down(40) ? 1f : 0f);
-                steer = (Keys.Down(68) || Keys.Down(39) ? 1f : 0f) - (Keys.Down(65) || Keys.Down(37) ? 1f : 0f);
-                lift = (Keys.Down(32) ? 1f : 0f) - (Keys.Down(17) ? 1f : 0f);
+                drive = (Keys.Down(Keys.W) || Keys.Down(Keys.UP) ? 1f : 0f) - (Keys.Down(Keys.S) || Keys.Down(Keys.DOWN) ? 1f : 0f);
+                steer = (Keys.Down(Keys.D) || Keys.Down(Keys.RIGHT) ? 1f : 0f) - (Keys.Down(Keys.A) || Keys.Down(Keys.LEFT) ? 1f : 0f);
+                lift = (Keys.Down(Keys.SPACE) ? 1f : 0f) - (Keys.Down(Keys.CTRL) ? 1f : 0f);
             }
             else
             {
@@ -1860,11 +1857,11 @@ namespace SolviZa
             if (driving)
             {
                 // Reverse gets 60% power.
-                drive = (Keys.Down(87) || Keys.Down(38) ? 1f : 0f) - (Keys.Down(83) || Keys.Down(40) ? 0.6f : 0f);
-                steer = (Keys.Down(68) || Keys.Down(39) ? 1f : 0f) - (Keys.Down(65) || Keys.Down(37) ? 1f : 0f);
+                drive = (Keys.Down(Keys.W) || Keys.Down(Keys.UP) ? 1f : 0f) - (Keys.Down(Keys.S) || Keys.Down(Keys.DOWN) ? 0.6f : 0f);
+                steer = (Keys.Down(Keys.D) || Keys.Down(Keys.RIGHT) ? 1f : 0f) - (Keys.Down(Keys.A) || Keys.Down(Keys.LEFT) ? 1f : 0f);
             }
             // Turns at 55 degrees per second, mirrored when backing up, like a car.
-            raftYaw += steer * LEG_UP_DEG * dt * (drive < 0f ? -1f : 1f);
+            raftYaw += steer * 55f * dt * (drive < 0f ? -1f : 1f);
             Vector3 fwd = Quaternion.Euler(0f, raftYaw, 0f) * Vector3.forward;
 
             Vector3 v = rb.velocity;
@@ -2122,8 +2119,8 @@ namespace SolviZa
             float steer = 0f, drive = 0f;
             if (driving)
             {
-                drive = (Keys.Down(87) || Keys.Down(38) ? 1f : 0f) - (Keys.Down(83) || Keys.Down(40) ? 1f : 0f);
-                steer = (Keys.Down(68) || Keys.Down(39) ? 1f : 0f) - (Keys.Down(65) || Keys.Down(37) ? 1f : 0f);
+                drive = (Keys.Down(Keys.W) || Keys.Down(Keys.UP) ? 1f : 0f) - (Keys.Down(Keys.S) || Keys.Down(Keys.DOWN) ? 1f : 0f);
+                steer = (Keys.Down(Keys.D) || Keys.Down(Keys.RIGHT) ? 1f : 0f) - (Keys.Down(Keys.A) || Keys.Down(Keys.LEFT) ? 1f : 0f);
             }
             // Backing up mirrors the casts and the steering.
             float dir = drive < 0f ? -1f : 1f;
@@ -2259,15 +2256,13 @@ namespace SolviZa
             PlaceTurret(dt);
 
             Vector3 rootTip = lastTip;
-            // This local flying only decides whether the rope shows; it hides the flight field
-            // inside this method.
-            Vector3 polePos; Quaternion poleRot; bool flying = false;
+            Vector3 podPos; Quaternion podRot; bool showRope = false;
             bool alive = turretK > 0.01f;
 
             // Before launch the pod sits on the barrel with the fingers half closed.
             if (mode == Mode.PodOut && !podLaunched)
             {
-                polePos = lastTip + aimDir * 0.3f; poleRot = Quaternion.LookRotation(aimDir);
+                podPos = lastTip + aimDir * 0.3f; podRot = Quaternion.LookRotation(aimDir);
                 fingerK = 0.6f;                                      // aiming
             }
             else if (mode == Mode.PodOut)
@@ -2275,19 +2270,19 @@ namespace SolviZa
                 // In flight it moves in a straight line from podFrom to 0.35 m off the wall, with
                 // the fingers open.
                 float k = Mathf.Clamp01(podT / podDur);
-                polePos = Vector3.Lerp(podFrom, hookPoint + hookNormal * 0.35f, k);
-                poleRot = Quaternion.LookRotation((hookPoint - podFrom).normalized);
+                podPos = Vector3.Lerp(podFrom, hookPoint + hookNormal * 0.35f, k);
+                podRot = Quaternion.LookRotation((hookPoint - podFrom).normalized);
                 fingerK = 0f;                                        // spread wide in flight
-                flying = true;
+                showRope = true;
             }
             else if (mode == Mode.Hooked || (retT < 0f && joint != null))
             {
                 // While the joint exists the pod stays on the wall facing into it, and the fingers
                 // close.
-                polePos = hookPoint + hookNormal * 0.35f;
-                poleRot = Quaternion.LookRotation(-hookNormal);
+                podPos = hookPoint + hookNormal * 0.35f;
+                podRot = Quaternion.LookRotation(-hookNormal);
                 fingerK = Mathf.MoveTowards(fingerK, 1f, dt * 4f);   // gripped
-                flying = true;
+                showRope = true;
             }
             else if (retT >= 0f && retT < 1f)
             {
@@ -2295,23 +2290,23 @@ namespace SolviZa
                 // moving.
                 retT += dt / 0.6f;
                 float k = Mathf.Clamp01(retT);
-                polePos = Vector3.Lerp(hookPoint + hookNormal * 0.35f, rootTip, k);
+                podPos = Vector3.Lerp(hookPoint + hookNormal * 0.35f, rootTip, k);
                 // A tiny upward offset keeps the direction from being exactly zero.
-                poleRot = Quaternion.LookRotation((rootTip - hookPoint).normalized + Vector3.up * 0.001f);
+                podRot = Quaternion.LookRotation((rootTip - hookPoint).normalized + Vector3.up * 0.001f);
                 fingerK = Mathf.MoveTowards(fingerK, 0f, dt * 4f);
-                flying = retT < 1f;
+                showRope = retT < 1f;
             }
             else
             {
-                polePos = lastTip + aimDir * 0.3f; poleRot = Quaternion.LookRotation(aimDir);
+                podPos = lastTip + aimDir * 0.3f; podRot = Quaternion.LookRotation(aimDir);
                 fingerK = Mathf.MoveTowards(fingerK, 0.6f, dt * 4f);
             }
 
             if (pod.gameObject.activeSelf != alive) pod.gameObject.SetActive(alive);
-            pod.position = polePos; pod.rotation = poleRot;
+            pod.position = podPos; pod.rotation = podRot;
             // Scale is turretK × 1.5 capped at 1, so the pod reaches full size when the turret is
             // two-thirds up.
-            pod.localScale = Vector3.one * Mathf.Max(0.05f, Mathf.Min(1f, turretK * FALL_WAIT));
+            pod.localScale = Vector3.one * Mathf.Max(0.05f, Mathf.Min(1f, turretK * 1.5f));
 
             for (int k = 0; k < 3; ++k)
             {
@@ -2321,10 +2316,10 @@ namespace SolviZa
                 fingers[k].localRotation = Quaternion.Euler(0, 0, k * 120f) * Quaternion.Euler(-a, 0, 0);
             }
 
-            rope.enabled = flying;
+            rope.enabled = showRope;
             // When hooked with the arm grown, the rope ends at the arm tip; otherwise it ends at
             // the back of the pod.
-            if (flying) { rope.SetPosition(0, lastTip); rope.SetPosition(1, (mode == Mode.Hooked && hookExt > 0.01f) ? HookTip() : pod.position - pod.forward * 0.33f); }
+            if (showRope) { rope.SetPosition(0, lastTip); rope.SetPosition(1, (mode == Mode.Hooked && hookExt > 0.01f) ? HookTip() : pod.position - pod.forward * 0.33f); }
         }
 
         // ------------------------------------------------------ the legs
@@ -2358,30 +2353,30 @@ namespace SolviZa
                 // drops it onto the surface if one is within reach.
                 Vector3 plant = hip + side * 2.3f + fwd * 0.7f * Mathf.Sin(ph);
                 Vector3 want = plant - up * hover;
-                if (Cast(plant + up * FALL_WAIT, -up, hover + 3.5f, out RaycastHit g)) want = g.point;
+                if (Cast(plant + up * 1.5f, -up, hover + 3.5f, out RaycastHit g)) want = g.point;
                 // Feet lift only while climbing, on the forward half of each swing.
                 want += up * 0.35f * Mathf.Max(0f, Mathf.Cos(ph)) * (mode == Mode.Climb ? 1f : 0f);   // lifts while walking
 
                 // the first bone goes down and out, the second up to the knee
-                Vector3 footPos = hip - up * BED_BREAKS + side * 0.25f;
-                Vector3 kneePos = footPos + (side * Mathf.Cos(LEG_UP_DEG * Mathf.Deg2Rad) + up * Mathf.Sin(LEG_UP_DEG * Mathf.Deg2Rad)) * 1.6f;
+                Vector3 lowPos = hip - up * 0.6f + side * 0.25f;
+                Vector3 kneePos = lowPos + (side * Mathf.Cos(LEG_UP_DEG * Mathf.Deg2Rad) + up * Mathf.Sin(LEG_UP_DEG * Mathf.Deg2Rad)) * 1.6f;
 
                 // damaged legs wobble
                 Vector3 dmgJig = transform.TransformDirection(legBend[k]) * dmg * (1f + 0.25f * Mathf.Sin(Time.time * 9f + k));
-                footPos += dmgJig * 0.5f; kneePos += dmgJig;
+                lowPos += dmgJig * 0.5f; kneePos += dmgJig;
 
                 // Folding collapses every point into the hip, so a folded leg has no length.
-                footPos = Vector3.Lerp(hip, footPos, k2);
+                lowPos = Vector3.Lerp(hip, lowPos, k2);
                 kneePos = Vector3.Lerp(hip, kneePos, k2);
                 want = Vector3.Lerp(hip, want, k2);
 
-                Bone(leg[k][0], hip, footPos, 0.16f);
-                Bone(leg[k][1], footPos, kneePos, 0.14f);
+                Bone(leg[k][0], hip, lowPos, 0.16f);
+                Bone(leg[k][1], lowPos, kneePos, 0.14f);
                 Bone(leg[k][2], kneePos, want, 0.12f);
 
                 // the joint balls sit where the bones turn
                 leg[k][3].position = hip;
-                leg[k][4].position = footPos; leg[k][5].position = kneePos;
+                leg[k][4].position = lowPos; leg[k][5].position = kneePos;
                 // Joint balls are never shown below 30% of their size while the leg is out.
                 for (int i = 3; i < 6; ++i) leg[k][i].localScale = Vector3.one * 0.42f * Mathf.Max(0.3f, k2);
 

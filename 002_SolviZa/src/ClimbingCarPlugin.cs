@@ -244,8 +244,7 @@ namespace SolviZa
             // private fields declared on base classes that a single GetField call would miss.
             while (t != null)
             {
-                var f = t.GetField(name, BindingFlags.Public | BindingFlags.NonPublic
-                                         | BindingFlags.Instance | BindingFlags.DeclaredOnly);
+                var f = t.GetField(name, All | BindingFlags.DeclaredOnly);
                 if (f != null) return f;
                 t = t.BaseType;
             }
@@ -261,8 +260,7 @@ namespace SolviZa
                 var field = FindField(playerController.GetType(), "networkObject");
                 var no = field?.GetValue(playerController);
                 if (no == null) return true;   // no network object - it's yours
-                var mi = no.GetType().GetMethod("IsOwner", BindingFlags.Public | BindingFlags.NonPublic
-                                                | BindingFlags.Instance, null, Type.EmptyTypes, null);
+                var mi = no.GetType().GetMethod("IsOwner", All, null, Type.EmptyTypes, null);
                 if (mi == null) return true;
                 return (bool)mi.Invoke(no, null);
             }
