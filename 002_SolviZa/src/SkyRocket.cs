@@ -436,16 +436,16 @@ namespace SolviZa
                     new Vector3(0f, SEAT_Y + 1.3f, 0.1f),
                 };
                 // Seconds for each of the four segments between the five path points.
-                float[] darr = { 0.7f, 1.8f, 0.7f, 1.4f };
+                float[] segTimes = { 0.7f, 1.8f, 0.7f, 1.4f };
                 float st = t;
                 int seg = 0;
                 // Finds the segment t falls in by subtracting durations. For t 1.0 the first 0.7
                 // is taken off, leaving 0.3 s into the 1.8 s second segment. Past the end, the
                 // last segment is clamped at its end point.
-                while (seg < darr.Length - 1 && st > darr[seg]) { st -= darr[seg]; seg++; }
+                while (seg < segTimes.Length - 1 && st > segTimes[seg]) { st -= segTimes[seg]; seg++; }
                 // Smoothstep eases each segment, so it starts and ends slowly: 0.3 / 1.8 = 0.167
                 // becomes about 0.074.
-                float u = Mathf.Clamp01(st / darr[seg]); u = u * u * (3f - 2f * u);
+                float u = Mathf.Clamp01(st / segTimes[seg]); u = u * u * (3f - 2f * u);
                 Carry(RW(Vector3.Lerp(path[seg], path[seg + 1], u)));
             }
             // While seated and during lift-off, the player is held at the seat point, which rises
@@ -665,9 +665,9 @@ namespace SolviZa
                 foreach (float a in new float[] { 0f, 120f, 240f })
                 {
                     // Three jets 120 degrees apart, at 70% of the radius and just below the base.
-                    Vector3 need = Quaternion.Euler(0f, a, 0f) * Vector3.forward;
+                    Vector3 dir = Quaternion.Euler(0f, a, 0f) * Vector3.forward;
                     hoverJets.Add(Prim(PrimitiveType.Sphere, b, CYAN,
-                        need * (R * 0.7f) + Vector3.down * 0.8f, new Vector3(0.9f, 1.6f, 0.9f)).transform);
+                        dir * (R * 0.7f) + Vector3.down * 0.8f, new Vector3(0.9f, 1.6f, 0.9f)).transform);
                 }
                 flame = Prim(PrimitiveType.Sphere, b, FLAMEC, new Vector3(0f, -4.5f, 0f), new Vector3(2.2f, 3f, 2.2f)).transform;
                 // The flame stays hidden until the countdown's last seconds.
@@ -801,7 +801,7 @@ namespace SolviZa
             {
                 // The batch root is read through reflection. When it can't be read, the points are
                 // used as they are.
-                root = typeof(Renderer).GetProperty("staticBatchRootTransform", INST | BindingFlags.NonPublic | BindingFlags.Public)?.GetValue(mr) as Transform;
+                root = typeof(Renderer).GetProperty("staticBatchRootTransform", INST)?.GetValue(mr) as Transform;
             }
             catch { }
 
@@ -929,7 +929,7 @@ namespace SolviZa
                     Piece p = new Piece { r = r, mesh = mesh, active = r.gameObject.activeInHierarchy };
                     // A part in a static batch keeps none of its own transform, so its points are pulled
                     // back out of the batch itself.
-                    bool st = r is MeshRenderer mr2 && ((Renderer)mr2).isPartOfStaticBatch;
+                    bool st = r is MeshRenderer && r.isPartOfStaticBatch;
                     if (st)
                     {
                         // The cut-out mesh already has world points, so its own bounds give the
@@ -1017,10 +1017,10 @@ namespace SolviZa
                         if (m.isReadable) { try { m = UnityEngine.Object.Instantiate(m); } catch { m = p.mesh; } }
                     }
                     g.AddComponent<MeshFilter>().sharedMesh = m;
-                    Material[] src2 = p.r.sharedMaterials, outs = new Material[src2.Length];
-                    for (int i = 0; i < src2.Length; i++)
+                    Material[] srcMats = p.r.sharedMaterials, outs = new Material[srcMats.Length];
+                    for (int i = 0; i < srcMats.Length; i++)
                     {
-                        Material mm = src2[i]; if (mm == null) continue;
+                        Material mm = srcMats[i]; if (mm == null) continue;
                         if (!mats.TryGetValue(mm, out Material copy)) { copy = new Material(mm); mats[mm] = copy; }
                         outs[i] = copy;
                     }
@@ -1123,8 +1123,7 @@ namespace SolviZa
                 Vector3 n = Quaternion.Euler(0f, a, 0f) * Vector3.forward;
                 Prim(PrimitiveType.Cube, b, RED, n * (R + 1.3f) + Vector3.up * 2.6f, new Vector3(0.3f, 5.5f, 2.8f)).transform
                     .localRotation = Quaternion.LookRotation(n, Vector3.up) * Quaternion.Euler(0f, 90f, 0f);
-                GameObject j = Prim(PrimitiveType.Sphere, b, CYAN, n * (R + 1.3f) + Vector3.down * 0.6f, new Vector3(0.9f, 1.6f, 0.9f));
-                hoverJets.Add(j.transform);
+                hoverJets.Add(Prim(PrimitiveType.Sphere, b, CYAN, n * (R + 1.3f) + Vector3.down * 0.6f, new Vector3(0.9f, 1.6f, 0.9f)).transform);
             }
             // A dark engine bell under the base, with the hidden flame below it.
             Cyl(b, DARK, -1.6f, 0f, R * 0.62f);
@@ -1255,8 +1254,7 @@ namespace SolviZa
         /// </summary>
         static bool CallWith(object o, string name, object arg)
         {
-            Type t = o.GetType();
-            foreach (MethodInfo m in t.GetMethods(INST))
+            foreach (MethodInfo m in o.GetType().GetMethods(INST))
             {
                 if (m.Name != name) continue;
                 ParameterInfo[] ps = m.GetParameters();

@@ -11,10 +11,6 @@ using UnityEngine.SceneManagement;
 
 namespace SolviZa
 {
-    // ═════════════════════════════════════════════
-    //  SIMPLE ANIMATION HELPERS
-    // ═════════════════════════════════════════════
-
     public class SkyRocketSpin : MonoBehaviour
     {
         private Transform arrow;
